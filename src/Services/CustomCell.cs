@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace ZalsaRio.Services
+{
+    /// <summary>
+    /// Plain data holder with a single text property.
+    /// </summary>
+    public class CustomCell
+    {
+        public string Testo { get; set; }
+    }
+}

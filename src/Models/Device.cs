@@ -633,9 +633,9 @@ namespace ZalsaRio.Models
                 SetProperty(ref calibrationStatus, value,
                     () =>
                     {
-                        // Any calibration state other than NoCalibration clears the live readings
+                        // Any calibration state other than CO2_CAL_DONE clears the live readings
                         // until the calibration finishes.
-                        if (value != DeviceCalibrationStatus.NoCalibration)
+                        if (value != DeviceCalibrationStatus.CO2_CAL_DONE)
                         {
                             InvalidateMeasurments();
                         }
@@ -695,7 +695,7 @@ namespace ZalsaRio.Models
         {
             get
             {
-                return CalibrationStatus == DeviceCalibrationStatus.NoCalibration && !IsInDFUMode && FirmwareSupported != false;
+                return CalibrationStatus == DeviceCalibrationStatus.CO2_CAL_DONE && !IsInDFUMode && FirmwareSupported != false;
             }
         }
 
@@ -906,7 +906,7 @@ namespace ZalsaRio.Models
         {
             // The device counts as measuring while the last reading is newer than two intervals.
             // With a 60 second interval, that is 120 seconds.
-            MeasurementState = DateTime.UtcNow <= LastMeasurementUpdate.AddSeconds(MeasurementInterval.Seconds() * 2) ? MeasurementStateEnum.Measuring : MeasurementStateEnum.NotMeasuring;
+            MeasurementState = DateTime.UtcNow <= LastMeasurementUpdate.AddSeconds(MeasurementInterval.Seconds() * 2) ? MeasurementStateEnum.Recent : MeasurementStateEnum.NotMeasuring;
         }
 
         public Boolean TemperatureValid => !Single.IsNaN(Temperature);
@@ -1382,7 +1382,7 @@ namespace ZalsaRio.Models
         {
             // While calibrating, the status is polled every 5 seconds so progress is shown
             // promptly. Otherwise it is polled once an hour.
-            return CalibrationStatus == DeviceCalibrationStatus.NoCalibration ? (LastUpdatedStatus.AddHours(1) - DateTime.Now).TotalSeconds : (LastUpdatedStatus.AddSeconds(5) - DateTime.Now).TotalSeconds;
+            return CalibrationStatus == DeviceCalibrationStatus.CO2_CAL_DONE ? (LastUpdatedStatus.AddHours(1) - DateTime.Now).TotalSeconds : (LastUpdatedStatus.AddSeconds(5) - DateTime.Now).TotalSeconds;
         }
     }
 }

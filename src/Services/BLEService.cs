@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Plugin.BluetoothLE;
 using System.Text;
 using Xamarin.Essentials;
-using Java.Util;
 using ZalsaRio.Models;
 using ZalsaRio.Services.Logger;
 using Xamarin.Forms;
@@ -948,7 +947,7 @@ namespace ZalsaRio.Services
 
                 discoveryScanDispose = CrossBleAdapter.Current
                                     .ScanExtra()
-                                    .Where(x => Bluetooth.IsGARVERENDevice(x))
+                                    .Where(x => Bluetooth.IsSAFDevice(x))
                                     .Subscribe((scanResult) =>
                                     {
                                         Task.Run(() =>
@@ -1024,7 +1023,7 @@ namespace ZalsaRio.Services
                                             scantcs.TrySetResult(true);
                                         }
                                     })
-                                    .Where(x => Bluetooth.IsGARVERENDevice(x) && devicenames.Contains(Bluetooth.RealName(x.Device).ToLower()))
+                                    .Where(x => Bluetooth.IsSAFDevice(x) && devicenames.Contains(Bluetooth.RealName(x.Device).ToLower()))
                                     .Subscribe((scanResult) =>
                                     {
                                         try

@@ -1,4 +1,3 @@
-using ZalsaRio.Droid.Services;
 
 using System;
 using System.Linq;

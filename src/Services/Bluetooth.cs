@@ -174,7 +174,7 @@ namespace ZalsaRio.Services
                 dev.RSSI = scanResult.Rssi;
             else
                 dev.RSSI = (dev.RSSI * 3 + scanResult.Rssi) / 4;
-            dev.ConnectionStatus = scanResult.IsConnectable() ? DeviceConnectionStatus.Connectable : DeviceConnectionStatus.OutOfRange;
+            dev.ConnectionStatus = scanResult.IsConnectable() ? DeviceConnectionStatus.ConnectionSuccessful : DeviceConnectionStatus.OutOfRange;
             dev.CalibrationStatus = scanResult.CalibrationStatus();
             dev.IsInDFUMode = scanResult.IsInDFUMode();
             dev.Firmware = scanResult.GetFirmwareVersion();
@@ -630,7 +630,7 @@ namespace ZalsaRio.Services
                     var enabled = (status[1] & 0x01) > 0;
                     if (enabled)
                     {
-                        device.BuzzerStatus = (status[1] & 0x02) > 0 ? BuzzerStatus.Basic : BuzzerStatus.Advanced;
+                        device.BuzzerStatus = (status[1] & 0x02) > 0 ? BuzzerStatus.ThresholdOnce : BuzzerStatus.ThresholdEach;
                     }
                     else
                     {
@@ -638,7 +638,7 @@ namespace ZalsaRio.Services
                     }
                 }
 
-                device.BLERange = ((status[2] & 0x02) >> 1) == 0 ? Models.BLERange.STANDARD : Models.BLERange.EXTENDED;
+                device.BLERange = ((status[2] & 0x02) >> 1) == 0 ? Models.BLERange.Normal : Models.BLERange.Extended;
                 device.OpenCharacteristic = ((status[2] & 0x80) >> 7) == 0 ? OpenCharacteristic.Minimized : OpenCharacteristic.OpenFormat;
                 
                 // The calibration bits in byte 1 are trusted only in payloads longer than 4 bytes.

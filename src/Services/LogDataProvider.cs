@@ -1,4 +1,3 @@
-using ZalsaRio.Droid.Services;
 using ZalsaRio.Models;
 
 using Microcharts;
@@ -42,8 +41,8 @@ namespace ZalsaRio.Services
         /// Command byte sent first in every log request.
         /// </summary>
         protected byte nextCommand;
-        protected List<Gatt> preprocessUuids;
-        protected List<CharacteristicGattResult> preprocessResults;
+        protected List<Gatt> preprocessUuids = new List<Gatt> { Gatt.LMT };
+        protected List<CharacteristicGattResult> preprocessResults = new List<CharacteristicGattResult>();
 
         public event EventHandler<DataLogReadEventArgs> DataLogRead;
 

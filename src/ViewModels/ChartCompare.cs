@@ -1,5 +1,4 @@
 using ZalsaRio.Database;
-using ZalsaRio.Environment;
 using ZalsaRio.Models;
 using ZalsaRio.Views;
 using Microcharts;

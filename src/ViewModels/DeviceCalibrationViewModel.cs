@@ -97,6 +97,19 @@ namespace ZalsaRio.ViewModels
 		public Command RefreshSettingsCommand { get; set; }
 		public ObservableCollection<object> HackList { get; set; }
 
+		public DeviceCalibrationViewModel(Device device, IBLEService bleService)
+		{
+			AppLogger.LogPageOpen("Calibration");
+			BLEService = bleService;
+			Device = device;
+			// The page draws its whole content as the single row of this list.
+			HackList = new ObservableCollection<object> { device };
+			DialogTitle = Translate["calibration"];
+			Calibrating = device.CalibrationStatus == DeviceCalibrationStatus.CO2_CAL_IN_PROGRESS;
+			CalibrationError = device.CalibrationStatus == DeviceCalibrationStatus.CO2_CAL_IN_ERROR_STATE;
+			CalibrationProgress = device.ManualCalibrationProgress / 100f;
+		}
+
 		public void StartCalibration()
 		{
 			BLEService.StartCalibration(Device);

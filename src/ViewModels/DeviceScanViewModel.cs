@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Plugin.BluetoothLE;
-using ZalsaRio.Enums;
 using ZalsaRio.Models;
 using ZalsaRio.Services;
 using ZalsaRio.Services.Logger;

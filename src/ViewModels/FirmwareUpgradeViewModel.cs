@@ -160,6 +160,27 @@ namespace ZalsaRio.ViewModels
 
         public ObservableCollection<object> HackList { get; set; }
 
+        public FirmwareUpgradeViewModel(Models.Device device, IBLEService bleService)
+        {
+            AppLogger.LogPageOpen("Firmware upgrade");
+            Device = device;
+            BleService = bleService;
+            dfu = new DFU();
+            ResourcePrefix = typeof(App).Namespace;
+            HackList = new ObservableCollection<object> { device };
+            DialogTitle = Translate["firmware"];
+            RefreshCommand = new Command(async () => await Refresh());
+
+            DFUEvents.OnStatusChanged += CrossConnection_StatusChanged;
+            DFUEvents.OnFirmwareProgressChanged += CrossConnection_IsUploadingProgress;
+            DFUEvents.OnTransferComplete += CrossConnection_TransferComplete;
+            DFUEvents.OnResponseError += CrossConnection_OnResponseError;
+            DFUEvents.OnExtendedError += CrossConnection_OnExtendedError;
+            FWProcessSteps.StepChanged += CrossConnection_ProcessingStep;
+
+            synchronizeTask = CrossConnection_StaticStatusChanged();
+        }
+
         public async Task Refresh()
         {
             if (IsBusy || DFUIsBusy)

@@ -23,7 +23,7 @@ namespace ZalsaRio.Views
             InitializeComponent();
         }
 
-        public CO2Indication(Device device, IBLEService bleService)
+        public CO2Indication(Models.Device device, IBLEService bleService)
         {
             previousScreen = new ScreenSize(0, 0);
             // The view model's messages show as toasts for 3000 ms.

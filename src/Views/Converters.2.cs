@@ -53,7 +53,7 @@ namespace ZalsaRio.Views
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return (AppCenterReports) value == AppCenterReports.Unknown;
+            return (Database.DebuggingInfoSendStatus) value == Database.DebuggingInfoSendStatus.Unknown;
         }
     }
 
@@ -61,14 +61,14 @@ namespace ZalsaRio.Views
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return (AppCenterReports)value == AppCenterReports.AllowSend;
+            return (Database.DebuggingInfoSendStatus)value == Database.DebuggingInfoSendStatus.AllowSend;
         }
 
         public override object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Only maps to AllowSend or DenySend, so Unknown can never be written back from the
+            // Only maps to AllowSend or ForbidSend, so Unknown can never be written back from the
             // toggle.
-            return (AppCenterReports)((bool) value ? AppCenterReports.AllowSend : AppCenterReports.DenySend);
+            return (Database.DebuggingInfoSendStatus)((bool) value ? Database.DebuggingInfoSendStatus.AllowSend : Database.DebuggingInfoSendStatus.ForbidSend);
         }
     }
 

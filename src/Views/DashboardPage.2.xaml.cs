@@ -25,12 +25,12 @@ namespace ZalsaRio.Views
                 return;
 
             IsBusy = true;
-            var device = (Device)obj;
+            var device = (Models.Device)obj;
 
             // A device in DFU mode never opens settings, even if its firmware is marked supported.
             if (!device.IsInDFUMode && device.FirmwareSupported == true)
             {
-                await Navigation.PushAsync(new DeviceSettingsPage(device, viewModel.DeviceList, bleService));
+                await Navigation.PushAsync(new DeviceSettingsPage(device, viewModel.DeviceList, BleService));
                 IsBusy = false;
                 return;
             }
@@ -67,7 +67,7 @@ namespace ZalsaRio.Views
                 var perform = await DisplayAlert(firstOption, viewModel.Translate["upgradeMessage"], viewModel.Translate["upgradeAccept"], viewModel.Translate["cancel"]);
                 if (perform)
                 {
-                    await FirmwareUpgradePage.PerformUpgrade(device, bleService);
+                    await FirmwareUpgradePage.PerformUpgrade(device, BleService);
                 }
             }
             else if (choise == viewModel.Translate["removeFromMyDevicesPrompt"])

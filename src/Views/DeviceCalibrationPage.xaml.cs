@@ -25,8 +25,8 @@ namespace ZalsaRio.Views
                 var darkText = new Color(0.20000000298023224, 0.20000000298023224, 0.20000000298023224, 1d);
                 var headerBackground = new Color(0.8823529481887817, 0.8823529481887817, 0.8823529481887817, 1d);
                 var accentRed = new Color(0.8117647171020508, 0.11764705926179886, 0.18039216101169586, 1d);
-                var regularFont = (string)FindStaticResource("Regular");
-                var semiBoldFont = (string)FindStaticResource("SemiBold");
+                var regularFont = (OnPlatform<string>)FindStaticResource("Regular");
+                var semiBoldFont = (OnPlatform<string>)FindStaticResource("SemiBold");
                 // The lookup is by name on root, so the page must declare an element with exactly
                 // this name. If none is found, every binding below gets a null source, and none of
                 // the texts, visibility flags or progress values will update.
@@ -57,7 +57,7 @@ namespace ZalsaRio.Views
                     FontFamily = regularFont,
                     VerticalOptions = LayoutOptions.End
                 };
-                nameScope.RegisterName("txtStatus", txtStatus);
+                ((INameScope)nameScope).RegisterName("txtStatus", txtStatus);
                 // StyleId is set from the name only when nothing has set it already, so an
                 // existing StyleId is kept.
                 if (txtStatus.StyleId == null)

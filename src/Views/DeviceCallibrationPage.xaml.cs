@@ -1,6 +1,5 @@
 using ZalsaRio.Models;
 using ZalsaRio.Services;
-using ZalsaRio.Utils;
 using ZalsaRio.ViewModels;
 using Plugin.BluetoothLE;
 using System;
@@ -16,16 +15,32 @@ namespace ZalsaRio.Views
         ScreenSize previousScreen = new ScreenSize(0, 0);
         public DeviceCalibrationPage()
         {
+            AddItemTemplate();
             InitializeComponent();
             // Designer/default constructor: the view model gets a null BLE service.
             BindingContext = viewModel = new DeviceCalibrationViewModel(new ZalsaRio.Models.Device(new Models.Preferences()), null);
         }
         public DeviceCalibrationPage(ZalsaRio.Models.Device device, IBLEService bleService)
         {
+            AddItemTemplate();
             InitializeComponent();
             BindingContext = viewModel = new DeviceCalibrationViewModel(device, bleService);
             Title = viewModel.Translate["calibration"];
 
+        }
+
+        private sealed partial class bg
+        {
+            internal object[] parentValues;
+            internal DeviceCalibrationPage root;
+        }
+
+        /// <summary>
+        /// The list's row template, which the XAML looks up while it loads.
+        /// </summary>
+        private void AddItemTemplate()
+        {
+            Resources.Add("itemTemplateltCh4", new DataTemplate(() => new bg { root = this, parentValues = new object[] { this } }.LoadDataTemplate()));
         }
 
         private void StartCalibration(object sender, EventArgs e)

@@ -41,7 +41,7 @@ public partial class DeviceSettingsPage : ContentPage
 			{
 				Style = FindStyle("RadioOff")
 			};
-			normalRadio.Children.Add(normalOff);
+			((System.Collections.Generic.ICollection<View>)normalRadio.Children).Add(normalOff);
 			// Stacked over the off marker in the same RelativeLayout, so hiding it reveals the off
 			// frame beneath; it must be added after the off frame to draw on top.
 			Frame normalOn = new Frame
@@ -51,7 +51,7 @@ public partial class DeviceSettingsPage : ContentPage
 			// Visible only while the bound BLERange equals this row's value, which keeps exactly
 			// one marker on when the range is normal or extended.
 			normalOn.SetBinding(VisualElement.IsVisibleProperty, new Binding("BLERange", converter: new EqualConverter(), converterParameter: BLERange.Normal));
-			normalRadio.Children.Add(normalOn);
+			((System.Collections.Generic.ICollection<View>)normalRadio.Children).Add(normalOn);
 			normalOption.Children.Add(normalRadio);
 
 			Label normalName = new Label
@@ -86,13 +86,13 @@ public partial class DeviceSettingsPage : ContentPage
 			{
 				Style = FindStyle("RadioOff")
 			};
-			extendedRadio.Children.Add(extendedOff);
+			((System.Collections.Generic.ICollection<View>)extendedRadio.Children).Add(extendedOff);
 			Frame extendedOn = new Frame
 			{
 				Style = FindStyle("RadioOn")
 			};
 			extendedOn.SetBinding(VisualElement.IsVisibleProperty, new Binding("BLERange", converter: new EqualConverter(), converterParameter: BLERange.Extended));
-			extendedRadio.Children.Add(extendedOn);
+			((System.Collections.Generic.ICollection<View>)extendedRadio.Children).Add(extendedOn);
 			extendedOption.Children.Add(extendedRadio);
 
 			Label extendedName = new Label

@@ -13,6 +13,48 @@ namespace ZalsaRio.Views
             Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(DeviceSettingsPage));
         }
 
+        private readonly ViewModels.DeviceSettingsViewModel viewModel;
+
+        public DeviceSettingsPage(Models.Device device, DeviceList deviceList, Services.IBLEService bleService)
+        {
+            InitializeComponent();
+            BindingContext = viewModel = new ViewModels.DeviceSettingsViewModel(Navigation, device, deviceList, bleService);
+            var parents = new object[] { this };
+            intervalOptions.Content = (View)new DataTemplate(() => new bk().LoadDataTemplate()).CreateContent();
+            buzzerOptions.Content = (View)new DataTemplate(() => new bl { parentValues = parents }.LoadDataTemplate()).CreateContent();
+            rangeOptions.Content = (View)new DataTemplate(() => new bm { parentValues = parents }.LoadDataTemplate()).CreateContent();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            viewModel?.BindEvents();
+        }
+
+        protected override void OnDisappearing()
+        {
+            viewModel?.UnBindEvents();
+            base.OnDisappearing();
+        }
+
+        private async void OnRemoveClicked(object sender, System.EventArgs e)
+        {
+            if (await DisplayAlert(viewModel.Device.DisplayText, viewModel.Translate["removeFromMyDevicesPrompt"], viewModel.Translate["accept"], viewModel.Translate["cancel"]))
+            {
+                await viewModel.RemoveDevice();
+            }
+        }
+
+        private sealed partial class bl
+        {
+            internal object[] parentValues;
+        }
+
+        private sealed partial class bm
+        {
+            internal object[] parentValues;
+        }
+
         private sealed partial class bl
         {
             internal object LoadDataTemplate()
@@ -60,7 +102,7 @@ namespace ZalsaRio.Views
                 {
                     Style = (Style)FindResource("RadioOff")
                 };
-                radio.Children.Add(radioOff);
+                ((System.Collections.Generic.ICollection<View>)radio.Children).Add(radioOff);
 
                 var radioOn = new Frame
                 {
@@ -71,7 +113,7 @@ namespace ZalsaRio.Views
                 // the three modes.
                 radioOn.SetBinding(VisualElement.IsVisibleProperty,
                     new Binding("BuzzerStatus", converter: new EqualConverter(), converterParameter: status));
-                radio.Children.Add(radioOn);
+                ((System.Collections.Generic.ICollection<View>)radio.Children).Add(radioOn);
 
                 option.Children.Add(radio);
 
@@ -93,7 +135,7 @@ namespace ZalsaRio.Views
                 // margin of 35 lines it up with the label text rather than the radio dot.
                 var hint = new Label
                 {
-                    FontFamily = (string)FindResource("Regular"),
+                    FontFamily = (OnPlatform<string>)FindResource("Regular"),
                     FontSize = 14,
                     TextColor = new Color(0.2, 0.2, 0.2, 1),
                     Margin = new Thickness(35, -6, 10, 8)

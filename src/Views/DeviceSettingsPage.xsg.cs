@@ -39,7 +39,7 @@ namespace ZalsaRio.Views {
                 // A dynamic resource lets the style be replaced at run time without rebuilding the
                 // row.
                 radioOff.SetDynamicResource(VisualElement.StyleProperty, "RadioOff");
-                radio.Children.Add(radioOff);
+                ((System.Collections.Generic.ICollection<View>)radio.Children).Add(radioOff);
 
                 var radioOn = new Frame();
                 radioOn.SetDynamicResource(VisualElement.StyleProperty, "RadioOn");
@@ -48,7 +48,7 @@ namespace ZalsaRio.Views {
                 // underneath every row.
                 radioOn.SetBinding(VisualElement.IsVisibleProperty,
                     new Binding("MeasurementInterval", converter: new EqualConverter(), converterParameter: interval));
-                radio.Children.Add(radioOn);
+                ((System.Collections.Generic.ICollection<View>)radio.Children).Add(radioOn);
 
                 option.Children.Add(radio);
 

@@ -56,7 +56,7 @@ namespace ZalsaRio.Views
                 {
                     Style = FindStyle("RadioOff")
                 };
-                relativeLayout.Children.Add(radioOff);
+                ((System.Collections.Generic.ICollection<View>)relativeLayout.Children).Add(radioOff);
 
                 // Added after radioOff so it draws on top of the empty marker when visible.
                 var radioOn = new Frame
@@ -68,7 +68,7 @@ namespace ZalsaRio.Views
                 // five units.
                 radioOn.SetBinding(VisualElement.IsVisibleProperty,
                     new Binding("Preferences.Pressure", converter: new EqualConverter(), converterParameter: unit));
-                relativeLayout.Children.Add(radioOn);
+                ((System.Collections.Generic.ICollection<View>)relativeLayout.Children).Add(radioOn);
 
                 row.Children.Add(relativeLayout);
 

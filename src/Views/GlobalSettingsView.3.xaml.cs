@@ -50,7 +50,7 @@ namespace ZalsaRio.Views {
                 // The hollow mark is added first so the filled mark draws above it.
                 var radioOff = new Frame();
                 radioOff.SetDynamicResource(VisualElement.StyleProperty, "RadioOff");
-                radio.Children.Add(radioOff);
+                ((System.Collections.Generic.ICollection<View>)radio.Children).Add(radioOff);
 
                 var radioOn = new Frame();
                 radioOn.SetDynamicResource(VisualElement.StyleProperty, "RadioOn");
@@ -59,7 +59,7 @@ namespace ZalsaRio.Views {
                 // the three.
                 radioOn.SetBinding(VisualElement.IsVisibleProperty,
                     new Binding("Preferences.ColorScheme", converter: new EqualConverter(), converterParameter: scheme));
-                radio.Children.Add(radioOn);
+                ((System.Collections.Generic.ICollection<View>)radio.Children).Add(radioOn);
 
                 row.Children.Add(radio);
 

@@ -4,8 +4,24 @@ using ZalsaRio.Models;
 
 namespace ZalsaRio.Views
 {
+    [Xamarin.Forms.Xaml.XamlCompilation(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class GlobalSettingsView : ContentPage
     {
+        public GlobalSettingsView(DeviceList deviceList, Services.IBLEService bleService, Preferences preferences)
+        {
+            InitializeComponent();
+            BindingContext = new ViewModels.GlobalSettingsViewModel(Navigation, deviceList, bleService, preferences);
+            var parents = new object[] { this };
+            temperatureOptions.Content = (View)new DataTemplate(LoadDataTemplate).CreateContent();
+            pressureOptions.Content = (View)new DataTemplate(() => new PressureUnitOptionsTemplate { parentValues = parents }.LoadDataTemplate()).CreateContent();
+            colorSchemeOptions.Content = (View)new DataTemplate(() => new bv().LoadDataTemplate()).CreateContent();
+        }
+
+        private sealed partial class PressureUnitOptionsTemplate
+        {
+            internal object[] parentValues;
+        }
+
         /// <summary>
         /// Builds the row content for the settings item template. Commands and the checked state
         /// bind relative to the BindingContext the template receives, so that context needs both
@@ -38,7 +54,7 @@ namespace ZalsaRio.Views
                 HorizontalOptions = LayoutOptions.Start,
                 VerticalOptions = LayoutOptions.Center
             };
-            celsiusRelative.Children.Add(new Frame
+            ((System.Collections.Generic.ICollection<View>)celsiusRelative.Children).Add(new Frame
             {
                 Style = FindStyle("RadioOff"),
             });
@@ -52,7 +68,7 @@ namespace ZalsaRio.Views
                 "Preferences.Temperature",
                 converter: new EqualConverter(),
                 converterParameter: TemperatureUnit.Celsius));
-            celsiusRelative.Children.Add(celsiusRadioOn);
+            ((System.Collections.Generic.ICollection<View>)celsiusRelative.Children).Add(celsiusRadioOn);
             celsiusStackLayout.Children.Add(celsiusRelative);
 
             var celsiusLabel = new Label();
@@ -86,7 +102,7 @@ namespace ZalsaRio.Views
                 HorizontalOptions = LayoutOptions.Start,
                 VerticalOptions = LayoutOptions.Center
             };
-            fahrenheitRelative.Children.Add(new Frame
+            ((System.Collections.Generic.ICollection<View>)fahrenheitRelative.Children).Add(new Frame
             {
                 Style = FindStyle("RadioOff"),
             });
@@ -98,7 +114,7 @@ namespace ZalsaRio.Views
                 "Preferences.Temperature",
                 converter: new EqualConverter(),
                 converterParameter: TemperatureUnit.Fahrenheit));
-            fahrenheitRelative.Children.Add(fahrenheitRadioOn);
+            ((System.Collections.Generic.ICollection<View>)fahrenheitRelative.Children).Add(fahrenheitRadioOn);
             fahrenheitStackLayout.Children.Add(fahrenheitRelative);
 
             var fahrenheitLabel = new Label();

@@ -50,7 +50,7 @@ namespace ZalsaRio.ViewModels
 
         public ICommand ToggleAppCenterReports
         {
-            get { return new Command( ( ) => { Preferences.Pressure = PressureUnit.inHg; }); }
+            get { return new Command( ( ) => { Preferences.DebuggingInfoSend = Preferences.DebuggingInfoSend == Database.DebuggingInfoSendStatus.AllowSend ? Database.DebuggingInfoSendStatus.ForbidSend : Database.DebuggingInfoSendStatus.AllowSend; }); }
         }
 
 

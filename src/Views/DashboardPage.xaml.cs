@@ -116,6 +116,7 @@ namespace ZalsaRio.Views
 				try
 				{
 					DeviceDisplay.KeepScreenOn = viewModel.Preferences.KeepScreenOn;
+					status = viewModel.Preferences.DebuggingInfoSend;
 					if (status == Database.DebuggingInfoSendStatus.AllowSend)
 					{
 						await Services.Logger.AppLogger.Enable();

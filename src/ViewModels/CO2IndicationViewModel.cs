@@ -123,6 +123,7 @@ namespace ZalsaRio.ViewModels
 				CO2LevelIndication = indication;
 			} finally {
 				ClearBusy();
+				RaiseCanApplyChanged();
 			}
 		}
 

@@ -272,7 +272,11 @@ public static class Host
                 break;
             case Layout layout: // ContentView, Frame, ScrollView, StackLayout, Grid, ...
                 Add(null, null);
-                foreach (var child in ((ILayoutController)layout).Children.ToList())
+                var children = ((ILayoutController)layout).Children.ToList();
+                if (layout is AbsoluteLayout) // a shown popup filling the layout covers what lies under it
+                    children = children.Skip(Math.Max(0, children.FindLastIndex(c => c is View { IsVisible: true } v && AbsoluteLayout.GetLayoutFlags(v) == AbsoluteLayoutFlags.All
+                        && AbsoluteLayout.GetLayoutBounds(v) == new Rectangle(0, 0, 1, 1)))).ToList();
+                foreach (var child in children)
                     Walk(items, child, pad, list, row, cell);
                 break;
             default: Add(null, null); break; // images and the like: no text

@@ -101,8 +101,9 @@ namespace ZalsaRio.Services.PELLATECExtensions
         public int TotalSteps { get; private set; }
 
         /// <summary>
-        /// Two legacy boost stages when the bootloader is older than legacyBoostVersion, one step
-        /// per bootloader package up to the required bootloader, then the application.
+        /// Three legacy steps when the bootloader is older than legacyBoostVersion (the boost ends on
+        /// step 3), one step per bootloader package up to the required bootloader, then the
+        /// application.
         /// </summary>
         public static FWProcessSteps FromManifest(FWManifestHardware hardware, Version bootloader, Version legacyBoostVersion)
         {
@@ -110,7 +111,7 @@ namespace ZalsaRio.Services.PELLATECExtensions
             var current = bootloader;
             if (current < legacyBoostVersion)
             {
-                total += 2;
+                total += 3;
                 current = legacyBoostVersion;
             }
             while (hardware != null && current < hardware.LatestFirmware.RequiredBootloader)

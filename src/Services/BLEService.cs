@@ -107,7 +107,8 @@ namespace ZalsaRio.Services
         /// <summary>
         /// Only Schedule and Discovery have running work; Pause, Sleep and Scan just leave the old
         /// work stopped. On a mode change the old work is stopped and awaited before Mode is
-        /// updated, and new work starts only when foreground is true.
+        /// updated, and new work starts only when the service is in the foreground by then (a
+        /// Start queued just before may have set it after the caller read it).
         /// </summary>
         private void SetMode(ServiceMode mode, bool foreground)
         {
@@ -127,7 +128,7 @@ namespace ZalsaRio.Services
                             break;
                     }
                     Mode = mode;
-                    if (foreground)
+                    if (IsForeground)
                     {
                         switch (Mode)
                         {

@@ -143,16 +143,18 @@ namespace ZalsaRio.Services
             }
             else if (IsForeground != foreground)
             {
+                // Set at once, so the calls that follow (the page appearing after a start, a start
+                // right after a stop) see the new state.
+                IsForeground = foreground;
                 Task.Run(async () =>
                 {
                     // Leaving the foreground stops a discovery scan at once. The schedule loop
                     // stops itself when it next sees IsForeground false.
-                    if (IsForeground && Mode == ServiceMode.Discovery)
+                    if (!foreground && Mode == ServiceMode.Discovery)
                     {
                         DoStopDiscoveryScan();
                         await CurrentTask;
                     }
-                    IsForeground = foreground;
                     if (IsForeground)
                     {
                         switch (Mode)

@@ -79,6 +79,7 @@ namespace ZalsaRio.Views
         {
             popupUpdateView.IsVisible = false;
             await FirmwareUpgradePage.PerformUpgrade(deviceToUpgrade, bleService);
+            viewModel.ResumeDeviceScan();
         }
 
         private void TapGestureRecognizer_Cancel(object sender, EventArgs e)

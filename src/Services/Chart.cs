@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using JalteTro;
 using ZalsaRio.Models;
@@ -34,7 +35,7 @@ namespace ZalsaRio.Services
         {
             this.device = device;
             this.measurementType = measurementType;
-            LineChart = new LineRoyal(device.Preferences);
+            LineChart = new LineRoyal(device.Preferences) { Is24HourTimeFormat = !CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.Contains('h') };
         }
 
         public bool HasData
@@ -87,7 +88,7 @@ namespace ZalsaRio.Services
                 return 0;
             if (firstStored <= 0)
                 return 1;
-            var next = (NewestTime() - firstStored) / IntervalSeconds + 2;
+            var next = (long)Math.Round((double)(NewestTime() - firstStored) / IntervalSeconds) + 2;
             return next >= 1 && next <= ushort.MaxValue ? (ushort)next : (ushort)1;
         }
 

@@ -161,10 +161,9 @@ namespace ZalsaRio.Services
         public override int Count => Math.Min(Measurements.Count, MaxCount);
 
         /// <summary>
-        /// Uses dictionary enumeration order, which follows insertion order here only while nothing
-        /// is removed.
+        /// Values in record-number order, so records that filled a gap later take their place.
         /// </summary>
-        public override List<float> Data => Measurements.Values.TakeLast(MaxCount).ToList();
+        public override List<float> Data => Measurements.OrderBy(m => m.Key).Select(m => m.Value).TakeLast(MaxCount).ToList();
 
 
         /// <summary>
@@ -178,12 +177,12 @@ namespace ZalsaRio.Services
             byte records = gattResult.Data[3];
             if (records > 0)
             {
-                // Record i starts at headerSize + i * Size and gets key recordNo + i. A key that
-                // is already stored makes Add throw.
+                // Record i starts at headerSize + i * Size and gets key recordNo + i. A gap request
+                // ends at the next stored record, which the reply sends again.
                 foreach (var record in Enumerable.Range(0, records).ToDictionary(i => i, i => gattResult.Data.Skip(headerSize + i * Converter.Size).Take(Converter.Size).ToArray())
                     .ToDictionary(r => (int)(recordNo + r.Key), r => Converter.ToFloat(r.Value)))
                 {
-                    Measurements.Add(record.Key, record.Value);
+                    Measurements[record.Key] = record.Value;
                 }
                 
             }

@@ -496,9 +496,11 @@ namespace ZalsaRio.ViewModels
 
         void Graphic_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // GraphDataId changing means new log data has arrived and the chart should be redrawn.
+            // GraphDataId changing means new log data has arrived: today's min/max are read again
+            // and the chart is redrawn.
             if (e.PropertyName == "GraphDataId")
             {
+                LoadGraph();
                 DrawGraph();
             }
         }

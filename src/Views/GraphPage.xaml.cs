@@ -25,6 +25,7 @@ namespace ZalsaRio.Views
             this.deviceList = deviceList;
             BindingContext = viewModel = new GraphViewModel(Navigation, device, measurementType, bleService, preferences);
             viewModel.GraphChartView = chartView;
+            chartView.IsVisible = viewModel.ChartReady;
             viewModel.TriggerRedraw = () => chartView.InvalidateSurface();
             viewModel.PropertyChanged += (sender, e) =>
             {

@@ -127,7 +127,8 @@ namespace ZalsaRio.Services
                             break;
                     }
                     Mode = mode;
-                    if (foreground)
+                    // A Start that ran meanwhile may have brought the service to the foreground.
+                    if (foreground || IsForeground)
                     {
                         switch (Mode)
                         {

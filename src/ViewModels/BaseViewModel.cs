@@ -50,6 +50,24 @@ namespace ZalsaRio.ViewModels
             return !IsBusy;
         }
 
+        /// <summary>
+        /// Pushes the page made by the factory, unless another command is busy.
+        /// </summary>
+        protected async Task Open(System.Func<Page> page)
+        {
+            if (IsBusy)
+                return;
+            try
+            {
+                SetBusy();
+                await Navigation.PushAsync(page());
+            }
+            finally
+            {
+                ClearBusy();
+            }
+        }
+
         public async Task DoClosePage()
         {
             await Navigation.PopAsync();

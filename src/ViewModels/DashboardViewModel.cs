@@ -61,21 +61,6 @@ namespace ZalsaRio.ViewModels
             });
         }
 
-        private async Task Open(System.Func<Page> page)
-        {
-            if (IsBusy)
-                return;
-            try
-            {
-                SetBusy();
-                await Navigation.PushAsync(page());
-            }
-            finally
-            {
-                ClearBusy();
-            }
-        }
-
         public void StartScheduling()
         {
             bleService.StartDashboardScheduling();

@@ -73,24 +73,9 @@ namespace ZalsaRio.ViewModels
                 AppLogger.LogDeviceSettings("Setting Bluetooth range to: " + range);
                 bleService.SetBLERange(Device, range, AfterWrite);
             });
-            OpenCO2Indication = new Command(async () => await Open(new CO2Indication(Device, bleService)));
-            OpenCalibration = new Command(async () => await Open(new DeviceCalibrationPage(Device, bleService)));
-            OpenFirmware = new Command(async () => await Open(new FirmwareUpgradePage(Device, bleService)));
-        }
-
-        private async Task Open(Page page)
-        {
-            if (IsBusy)
-                return;
-            try
-            {
-                SetBusy();
-                await Navigation.PushAsync(page);
-            }
-            finally
-            {
-                ClearBusy();
-            }
+            OpenCO2Indication = new Command(async () => await Open(() => new CO2Indication(Device, bleService)));
+            OpenCalibration = new Command(async () => await Open(() => new DeviceCalibrationPage(Device, bleService)));
+            OpenFirmware = new Command(async () => await Open(() => new FirmwareUpgradePage(Device, bleService)));
         }
 
         public async Task RemoveDevice()

@@ -171,14 +171,30 @@ namespace ZalsaRio.ViewModels
             DialogTitle = Translate["firmware"];
             RefreshCommand = new Command(async () => await Refresh());
 
+            synchronizeTask = CrossConnection_StaticStatusChanged();
+        }
+
+        /// <summary>
+        /// The upload's events are static, so they are bound only while the page shows.
+        /// </summary>
+        public void BindEvents()
+        {
             DFUEvents.OnStatusChanged += CrossConnection_StatusChanged;
             DFUEvents.OnFirmwareProgressChanged += CrossConnection_IsUploadingProgress;
             DFUEvents.OnTransferComplete += CrossConnection_TransferComplete;
             DFUEvents.OnResponseError += CrossConnection_OnResponseError;
             DFUEvents.OnExtendedError += CrossConnection_OnExtendedError;
             FWProcessSteps.StepChanged += CrossConnection_ProcessingStep;
+        }
 
-            synchronizeTask = CrossConnection_StaticStatusChanged();
+        public void UnBindEvents()
+        {
+            DFUEvents.OnStatusChanged -= CrossConnection_StatusChanged;
+            DFUEvents.OnFirmwareProgressChanged -= CrossConnection_IsUploadingProgress;
+            DFUEvents.OnTransferComplete -= CrossConnection_TransferComplete;
+            DFUEvents.OnResponseError -= CrossConnection_OnResponseError;
+            DFUEvents.OnExtendedError -= CrossConnection_OnExtendedError;
+            FWProcessSteps.StepChanged -= CrossConnection_ProcessingStep;
         }
 
         public async Task Refresh()

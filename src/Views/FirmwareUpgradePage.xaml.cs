@@ -38,8 +38,15 @@ namespace ZalsaRio.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            viewModel.BindEvents();
             if (!viewModel.ForcedUpgrade)
                 viewModel.RefreshCommand.Execute(null);
+        }
+
+        protected override void OnDisappearing()
+        {
+            viewModel.UnBindEvents();
+            base.OnDisappearing();
         }
 
         private async Task RunUpgrade()

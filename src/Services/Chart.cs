@@ -165,22 +165,22 @@ namespace ZalsaRio.Services
 
             for (var day = Converters.UnixToDateTime(chart.XfromOrigin).Date; day <= chart.LastMeasurementTime.Date; day = day.AddDays(1))
             {
-                var bounds = new LineRoyal.MinMax { Min = double.NaN, Max = double.NaN };
-                foreach (var point in chart.Data.Where(p => !double.IsNaN(p.Value) && Converters.UnixToDateTime(p.Key).Date == day))
+                chart.DayBounds[day] = new LineRoyal.MinMax { Min = double.NaN, Max = double.NaN };
+            }
+            foreach (var point in chart.Data.Where(p => !double.IsNaN(p.Value)))
+            {
+                var time = Converters.UnixToDateTime(point.Key);
+                var bounds = chart.DayBounds[time.Date];
+                if (double.IsNaN(bounds.Min) || point.Value < bounds.Min)
                 {
-                    var time = Converters.UnixToDateTime(point.Key).ToString("HH:mm");
-                    if (double.IsNaN(bounds.Min) || point.Value < bounds.Min)
-                    {
-                        bounds.Min = point.Value;
-                        bounds.Mintime = time;
-                    }
-                    if (double.IsNaN(bounds.Max) || point.Value > bounds.Max)
-                    {
-                        bounds.Max = point.Value;
-                        bounds.Maxtime = time;
-                    }
+                    bounds.Min = point.Value;
+                    bounds.Mintime = time.ToString("HH:mm");
                 }
-                chart.DayBounds[day] = bounds;
+                if (double.IsNaN(bounds.Max) || point.Value > bounds.Max)
+                {
+                    bounds.Max = point.Value;
+                    bounds.Maxtime = time.ToString("HH:mm");
+                }
             }
 
             if (device.BigGraphZoomedRange.HasValue)

@@ -164,7 +164,7 @@ namespace ZalsaRio
 
                     if (!geolocator.IsGeolocationEnabled)
                     {
-                        await ReturnToHomePage();
+                        await Xamarin.Forms.Device.InvokeOnMainThreadAsync(ReturnToHomePage);
                     }
 
                     var page = MainPage.Navigation.NavigationStack[0] as DashboardPage;

@@ -20,10 +20,11 @@ namespace ZalsaRio.Database
                 return;
             }
 
-            // Thrown after the lock has already been taken in the chained constructor, before any
-            // device is chosen.
+            // The lock taken in the chained constructor is released before throwing, since no
+            // context is returned to dispose.
             if (DeviceName == null)
             {
+                DatabaseSync.DataBaseSyncLock.Release();
                 throw new Exception("Database Context: Device name is null");
             }
 

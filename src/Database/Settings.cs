@@ -63,7 +63,7 @@ namespace ZalsaRio.Database
         {
             HashCode hashCode = new HashCode();
 
-            hashCode.Add<Dictionary<string, Device>>(Devices);
+            hashCode.Add<int>(Devices.Count);
             hashCode.Add<TemperatureUnit>(Temperature);
             hashCode.Add<PressureUnit>(Pressure);
             hashCode.Add<Language>(Language);

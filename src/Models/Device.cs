@@ -452,7 +452,7 @@ namespace ZalsaRio.Models
                     }
                     // Any known firmware value that changes outside of loading is saved and marks
                     // the Bluetooth services for a refresh.
-                    if ((firmware != null || firmware == Constants.UnknownFirmware) && value != Constants.UnknownFirmware && !Loading)
+                    if ((firmware != null || firmware == Constants.UnknownFirmware) && value != null && value != Constants.UnknownFirmware && !Loading)
                     {
                         using (DatabaseContext database = new DatabaseContext(Name, false))
                         {

@@ -100,7 +100,7 @@ namespace ZalsaRio.Services
             if (CrossBleAdapter.Current.IsScanning)
             {
                 CrossBleAdapter.Current.StopScan();
-                Task.Delay(2000);
+                Task.Delay(2000).Wait();
             }
         }
 
@@ -119,11 +119,11 @@ namespace ZalsaRio.Services
                     {
                         case ServiceMode.Schedule: 
                             DoStopDashboardScheduling();
-                            await CurrentTask;
+                            await (CurrentTask ?? Task.CompletedTask);
                             break;
                         case ServiceMode.Discovery:
                             DoStopDiscoveryScan();
-                            await CurrentTask;
+                            await (CurrentTask ?? Task.CompletedTask);
                             break;
                     }
                     Mode = mode;
@@ -153,7 +153,7 @@ namespace ZalsaRio.Services
                     if (!foreground && Mode == ServiceMode.Discovery)
                     {
                         DoStopDiscoveryScan();
-                        await CurrentTask;
+                        await (CurrentTask ?? Task.CompletedTask);
                     }
                     if (IsForeground)
                     {
@@ -560,10 +560,11 @@ namespace ZalsaRio.Services
             {
                 while (!serviceToken.IsCancellationRequested)
                 {
-                    // A fresh linked token on each pass. PulseScheduler cancels the priority
-                    // source, which aborts the current step or delay, and the next pass picks up
-                    // the replacement source.
-                    CancellationToken linkedToken = CancellationTokenSource.CreateLinkedTokenSource(serviceToken, GetPriorityToken()).Token;
+                    // A fresh linked token on each pass, released at its end. PulseScheduler
+                    // cancels the priority source, which aborts the current step or delay, and the
+                    // next pass picks up the replacement source.
+                    using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(serviceToken, GetPriorityToken());
+                    CancellationToken linkedToken = linkedSource.Token;
                     DateTime start = DateTime.Now;
                     // Each step returns true when it ran to the end without cancellation, and the
                     // next step runs only then.
@@ -1304,17 +1305,18 @@ namespace ZalsaRio.Services
 
         /// <summary>
         /// SetMode switches only after stopping the current work, so poll every 500 ms until Mode
-        /// reads Pause.
+        /// reads Pause, for at most 10 s.
         /// </summary>
         public async Task Pause()
         {
             savedMode = Mode;
             SetMode(ServiceMode.Pause, IsForeground);
+            var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
             await Task.Run(async () =>
             {
-                while (Mode != ServiceMode.Pause)
+                while (Mode != ServiceMode.Pause && !timeout.IsCancellationRequested)
                     await Task.Delay(500);
-            }, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+            }, timeout);
         }
 
         public void Resume()
@@ -1333,11 +1335,12 @@ namespace ZalsaRio.Services
             SetMode(ServiceMode.Scan, IsForeground);
             try
             {
+                var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
                 await Task.Run(async () =>
                 {
-                    while (Mode != ServiceMode.Scan)
+                    while (Mode != ServiceMode.Scan && !timeout.IsCancellationRequested)
                         await Task.Delay(500);
-                }, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+                }, timeout);
 
                 await DoScanDevice(device);
             }

@@ -221,26 +221,25 @@ namespace ZalsaRio.Services
         }
 
         /// <summary>
-        /// Hashes Value, loggers, DebugName and CreateTicks, which Equals does not compare, so
-        /// equal tasks can have different hash codes.
+        /// Hashes only what Equals compares, so equal tasks have equal hash codes.
         /// </summary>
         public override int GetHashCode()
         {
             
-            return HashCode.Combine(Read, Write, Value, DataLogger, PartialLogger, DebugName, CreateTicks);
+            return HashCode.Combine(Type, Read, Write);
         }
 
         /// <summary>
-        /// task1 must not be null; Equals is called on it.
+        /// Either side may be null; two nulls are equal.
         /// </summary>
         public static bool operator ==(BLETask task1, BLETask task2)
         {
-            return task1.Equals(task2);
+            return Equals(task1, task2);
         }
 
         public static bool operator !=(BLETask task1, BLETask task2)
         {
-            return !task1.Equals(task2);
+            return !Equals(task1, task2);
         }
 
         

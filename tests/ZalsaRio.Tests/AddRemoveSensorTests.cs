@@ -54,6 +54,22 @@ namespace ZalsaRio.Tests
         }
 
         [Fact]
+        public void A_discovery_asked_for_in_the_background_scans_once_the_service_starts()
+        {
+            TestApp.Start(Sensors(Sensor("3C4D", Fw041)));
+            var service = (BLEService)Activator.CreateInstance(typeof(BLEService), nonPublic: true);
+            var seen = 0;
+            service.StartDashboardScheduling();
+            System.Threading.Thread.Sleep(300);
+            service.StartDiscoveryScan(result => seen++);
+            service.ResumeDiscoveryScan();
+            System.Threading.Thread.Sleep(300);
+            service.Start();
+            Assert.True(TestApp.WaitFor(() => seen > 0, 10));
+            service.Stop();
+        }
+
+        [Fact]
         public void Sensors_are_removed_from_the_tile_menu_and_the_unsupported_one_is_offered_the_upgrade()
         {
             TestApp.Start(Sensors(Sensor("1A2B", Fw041), Sensor("3C4D", Fw010)), Saved(("1A2B", "0.4.1"), ("3C4D", "0.1.0")));

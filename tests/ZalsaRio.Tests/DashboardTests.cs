@@ -68,8 +68,14 @@ namespace ZalsaRio.Tests
             CrossBleAdapter.Load("{\"adapter\":\"PoweredOff\",\"sensors\":[]}");
             Assert.True(TestApp.WaitFor(() => Host.CurrentPage is DashboardPage && Host.Render().Contains("Bluetooth is off."), 10));
 
+            // Location off while another page shows: the app goes back on the main thread.
+            var poppedOnMain = new List<bool>();
+            ((Xamarin.Forms.NavigationPage)Host.App.MainPage).PoppedToRoot += (s, e) => poppedOnMain.Add(Platform.Main.IsCurrent);
+            Host.Run("tap Settings");
             CrossBleAdapter.Load("{\"location\":false,\"sensors\":[]}");
             Assert.True(TestApp.WaitFor(() => Host.Render().Contains("Location is off.") && !Host.Render().Contains("Bluetooth is off."), 10));
+            Assert.IsType<DashboardPage>(Host.CurrentPage);
+            Assert.True(poppedOnMain.FirstOrDefault(), "the pop ran off the main thread");
         }
 
         static string Describe(Device d) => FormattableString.Invariant(

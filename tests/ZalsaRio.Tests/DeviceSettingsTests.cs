@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using ExampleHost;
 using Plugin.BluetoothLE;
@@ -109,6 +110,18 @@ namespace ZalsaRio.Tests
             Host.Run("tap Cancel");
             Host.Run("Stop");
             Assert.True(TestApp.WaitFor(() => Written("7470"), 10));
+        }
+
+        [Fact]
+        public void Writes_to_one_characteristic_are_one_task_and_a_missing_task_compares_with_null()
+        {
+            BLETask none = null;
+            Assert.True(none == null);
+            Assert.False(none != null);
+            var first = new BLETask(Bluetooth.DRARORO_SERVICE, Bluetooth.DRARORO_COMMAND, new byte[] { 0x90, 0x01 }, typeof(RefreshInterval), Bluetooth.DRARORO_DATA_LOG_INTERVAL);
+            var second = new BLETask(Bluetooth.DRARORO_SERVICE, Bluetooth.DRARORO_COMMAND, new byte[] { 0x90, 0x05 }, typeof(RefreshInterval), Bluetooth.DRARORO_DATA_LOG_INTERVAL);
+            Assert.True(first == second);
+            Assert.Single(new HashSet<BLETask> { first, second });
         }
 
         [Theory]

@@ -119,6 +119,19 @@ namespace ZalsaRio.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task A_context_refused_for_a_missing_name_frees_the_database_and_equal_settings_hash_alike()
+        {
+            Assert.Throws<Exception>(() => new DatabaseContext(null));
+            await System.Threading.Tasks.Task.Run(() => { using (new DatabaseContext()) { } }).WaitAsync(TimeSpan.FromSeconds(5));
+
+            Settings a = new Settings(), b = new Settings();
+            a.Devices["S1"] = new Database.Device { Name = "S1" };
+            b.Devices["S1"] = new Database.Device { Name = "S1" };
+            Assert.Equal(a, b);
+            Assert.Equal(a.GetHashCode(), b.GetHashCode());
+        }
+
+        [Fact]
         public void Temperatures_convert_between_celsius_and_fahrenheit()
         {
             Assert.Equal(70.7, TemperatureUnit.Fahrenheit.FromCelsius(21.5), 6);

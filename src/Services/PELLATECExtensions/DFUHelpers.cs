@@ -144,13 +144,14 @@ namespace ZalsaRio.Services.PELLATECExtensions {
                         }
 
                         // The scanner may still be null if a result arrives before Subscribe
-                        // returns; the disposal on timeout covers that case.
+                        // returns; the disposal after the wait covers that case.
                         scanner?.Dispose();
                         tcs.TrySetResult( true );
                     }
                 } );
 
             await tcs.Task;
+            scanner.Dispose();
             // Gives the adapter time to settle after the scan stops before the caller connects.
             await Task.Delay( 2000 );
 
@@ -337,7 +338,12 @@ namespace ZalsaRio.Services.PELLATECExtensions {
 
                 steps = FWProcessSteps.FromManifest( manifest.GetDeviceFWInfo( "5" ), new Version( "0.0.0" ), LegacyBoostVersion );
 
-                var boostSuccess = await LegacyBoost( manifest, dfu, dfuDevice, deviceName, steps );
+                bool boostSuccess;
+                try {
+                    boostSuccess = await LegacyBoost( manifest, dfu, dfuDevice, deviceName, steps );
+                } catch ( FileNotFoundException e ) {
+                    return new DFUResult() { OtherError = "FAILED_TO_FIND_UPDATE_FILE" };
+                }
 
                 if ( boostSuccess ) {
 

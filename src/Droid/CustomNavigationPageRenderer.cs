@@ -43,7 +43,7 @@ namespace ZalsaRio.Droid
             {
                 var view = GetChildAt(i);
                 if (!(view is Toolbar))
-                    view.Layout(0, 0, r, b);
+                    view.Layout(0, 0, r - l, b - t);
             }
         }
     }

@@ -255,7 +255,7 @@ namespace JalteTro
                 var y = this.y(horizontalTicks[i]);
                 // Skips y labels that fall within 40 px of the plot bottom, so they do not collide
                 // with the date and time rows.
-                if (height + marginTop - y < height - 40)
+                if (height + marginTop - y > 40)
                 {
                     canvas.DrawText(string.Format(format, DisplayValue(horizontalTicks[i])), 10, y - 10, AxisValuePaint);
                 }
@@ -687,11 +687,12 @@ namespace JalteTro
             }
 
             // Lets the view run at most half its own span past either end of the original data
-            // window. This clamp only shrinks the window; it does not shift it.
+            // window. The window is shifted back, keeping its span.
             double lowerBound = XfromOrigin - (Xto - Xfrom) * 0.5;
             double upperBound = XtoOrigin + (Xto - Xfrom) * 0.5;
-            Xfrom = Math.Max(Xfrom, lowerBound);
-            Xto = Math.Min(Xto, upperBound);
+            double shift = Math.Max(lowerBound - Xfrom, 0) + Math.Min(upperBound - Xto, 0);
+            Xfrom += shift;
+            Xto += shift;
         }
 
         public class MinMax
@@ -970,8 +971,6 @@ namespace JalteTro
             // 10^1 = 10, which yields 4 ticks.
             while (digitTry / Math.Pow(10, digitready + fractionPart) < stepDesired)
             {
-                digitFound = digitready + fractionPart;
-
                 // When the fraction reaches 0 (a plain power of ten), the next candidate is the
                 // next decade down at the 5 fraction, so the sequence runs 10, 5, 2, 1, 0.5 and so
                 // on.
@@ -994,6 +993,7 @@ namespace JalteTro
                         }
                     }
                 }
+                digitFound = digitready + fractionPart;
             }
 
             int decimals = 0;

@@ -149,8 +149,8 @@ namespace ZalsaRio.ViewModels
 
 
             // Registered once per view model; StartDeviceScan and ResumeDeviceScan only resume
-            // this scan.
-            BLEService.StartDiscoveryScan(scanResult =>
+            // this scan. Results arrive on a pool thread and change the shown list on the main one.
+            BLEService.StartDiscoveryScan(scanResult => Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
                 // Name match ignores case, so a favorite and a broadcast differing only in case
                 // are treated as the same sensor.
@@ -179,7 +179,7 @@ namespace ZalsaRio.ViewModels
                         }
                     }
                 }
-            });
+            }));
         }
 
         public void StartDeviceScan()
@@ -194,11 +194,11 @@ namespace ZalsaRio.ViewModels
             lock (LocalDeviceList)
                 LocalDeviceList.Clear();
             // Every 2 seconds removes devices silent for more than 60 seconds, then re-raises the
-            // flags that depend on elapsed time.
+            // flags that depend on elapsed time, on the main thread that shows the list.
             ticker = Observable
                 .Interval(maintenanceInterval)
                 .Select(x => x)
-                .Subscribe( _=> {
+                .Subscribe( _=> Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
                     lock (LocalDeviceList)
                     {
                         // ToList copies the matches first because the collection cannot be changed
@@ -210,7 +210,7 @@ namespace ZalsaRio.ViewModels
                     OnPropertyChanged(nameof(IsDeviceFound));
                     OnPropertyChanged(nameof(IsDeviceFoundLoad));
                     OnPropertyChanged(nameof(IsDeviceFoundTitle));
-                });
+                }));
 
             StartedAt = DateTime.Now;
             BLEService.ResumeDiscoveryScan();

@@ -260,6 +260,7 @@ namespace ZalsaRio.ViewModels
                 catch (System.Exception ex)
                 {
                     AppLogger.LogError(ex);
+                    errorCode = "UNKNOWN_ERROR";
                 }
 
                 Plugin.BluetoothLE.CrossBleAdapter.AndroidConfiguration.RefreshServices = false;
@@ -490,7 +491,7 @@ namespace ZalsaRio.ViewModels
                     ProgressMessage = Translate["uploadingFirmware"];
                     break;
                 case Status.WAITING_DEVICE_RESTART:
-                    ProgressMessage = Translate["changingDeviceName"];
+                    ProgressMessage = Translate["restartingDevice"];
                     break;
             }
         }

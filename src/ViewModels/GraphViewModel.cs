@@ -244,7 +244,7 @@ namespace ZalsaRio.ViewModels
         public TriggerRedrawDelegate TriggerRedraw { get; set; }
 
 
-        Services.Chart graphic;
+        Services.Chart graphic, boundGraphic;
         public Services.Chart Graphic
         {
             get
@@ -343,7 +343,7 @@ namespace ZalsaRio.ViewModels
             
 
             // DayBounds is indexed by today's date; if there is no entry the lookup throws and the
-            // labels keep their previous values.
+            // labels are emptied.
             try
             {
                 switch(SelectedMeasurementType)
@@ -376,7 +376,7 @@ namespace ZalsaRio.ViewModels
             }
             catch
             {
-
+                ChartMinVal = ChartMaxVal = ChartMinTime = ChartMaxTime = "";
             }
 
             // Keyed by device name and type, so reopening the same chart does not trigger another
@@ -486,11 +486,12 @@ namespace ZalsaRio.ViewModels
         }
 
         /// <summary>
-        /// Must be paired with UnBindEvents on the same Graphic instance, otherwise the handler
-        /// stays attached to the old chart.
+        /// Paired with UnBindEvents, which detaches from the chart bound here even after Graphic
+        /// has changed, so the handler never stays attached to an old chart.
         /// </summary>
         public void BindEvents()
         {
+            boundGraphic = Graphic;
             Graphic.PropertyChanged += Graphic_PropertyChanged;
         }
 
@@ -507,7 +508,7 @@ namespace ZalsaRio.ViewModels
 
         public void UnBindEvents()
         {
-            Graphic.PropertyChanged -= Graphic_PropertyChanged;
+            boundGraphic.PropertyChanged -= Graphic_PropertyChanged;
         }
 
         public string ActiveCO2Color(string value)

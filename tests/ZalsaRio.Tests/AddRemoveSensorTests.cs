@@ -41,6 +41,19 @@ namespace ZalsaRio.Tests
             Assert.True(TestApp.WaitFor(() => Host.Render().Contains("CO2 Sensor 3C4D"), 20));
             Assert.DoesNotContain("1A2B", Host.Render());
 
+            // Silent for over a minute, the sensor leaves the list; heard again, it comes back. The
+            // shown list changes on the main thread only.
+            var scan = (DeviceScanViewModel)Host.CurrentPage.BindingContext;
+            var offMain = 0;
+            scan.LocalDeviceList.CollectionChanged += (s, e) => { if (!Platform.Main.IsCurrent) offMain++; };
+            CrossBleAdapter.Load(Sensors(Sensor("1A2B", Fw041)));
+            System.Threading.Thread.Sleep(1500);
+            Platform.Main.Invoke(() => scan.LocalDeviceList.Single().LastScanInfo = DateTime.MinValue);
+            Assert.True(TestApp.WaitFor(() => !Host.Render().Contains("3C4D"), 10));
+            CrossBleAdapter.Load(Sensors(Sensor("1A2B", Fw041), Sensor("3C4D", Fw041)));
+            Assert.True(TestApp.WaitFor(() => Host.Render().Contains("CO2 Sensor 3C4D"), 10));
+            Assert.Equal(0, offMain);
+
             Host.Run("tap CO2 Sensor 3C4D");
             Assert.Equal("Pairing sensor", UserDialogs.Current?.Title);
             Assert.True(TestApp.WaitFor(() => Host.CurrentPage is DashboardPage, 30));
@@ -209,6 +222,7 @@ namespace ZalsaRio.Tests
 
             foreach (var (name, id) in new[] { ("co2 sensor 1a2b", savedId), ("CO2 Sensor 1A2BDFU", savedId), ("CO2 Sensor 3C4D", newId), ("CO2 Sensor 3C4D", newId) })
                 ((ScanCapture)(object)service).OnScan(new Scan(new Dev(name, id), -60, new Adv(Convert.FromHexString(Fw041), new Guid[0])));
+            Platform.Main.Invoke(() => { }); // the results are listed on the main thread
 
             Assert.Equal(new[] { "CO2 Sensor 3C4D" }, viewModel.LocalDeviceList.Select(d => d.Name));
         }

@@ -92,6 +92,15 @@ namespace ZalsaRio.Tests
         }
 
         [Fact]
+        public async Task A_sensor_gone_out_of_range_ends_the_upgrade_with_an_error_code()
+        {
+            TestApp.Start(Sensors);
+            var viewModel = Platform.Main.Invoke(() => new FirmwareUpgradeViewModel(SavedDevice(), BLEService.Current));
+
+            Assert.Equal("UNKNOWN_ERROR", await viewModel.Upgrade());
+        }
+
+        [Fact]
         public async Task A_manifest_entry_without_its_package_ends_with_FAILED_TO_FIND_UPDATE_FILE()
         {
             TestApp.Start(Sensors);

@@ -65,6 +65,11 @@ namespace ZalsaRio.Tests
             Assert.NotEqual(File.ReadAllBytes(Png(opened)), File.ReadAllBytes(zoomed));
             Host.Run("tap Close");
             Assert.Equal(File.ReadAllBytes(zoomed), File.ReadAllBytes(Png(Host.Run("tap Sensor NEW1"))));
+            // Dragged far past the newest record, the window stops at its limit with its span.
+            var window = sensor.BigGraphZoomedRange.Value;
+            Host.Run("pan -400 0");
+            Host.Run("pan -400 0");
+            Assert.Equal(window.Value - window.Key, sensor.BigGraphZoomedRange.Value.Value - sensor.BigGraphZoomedRange.Value.Key, 3);
 
             Host.Run("tap CO2");
             Host.Run("tap Humidity");
@@ -81,6 +86,17 @@ namespace ZalsaRio.Tests
             Assert.Equal("Sensor OLD1", Graph().Device.Name);
             Assert.Equal(("41", "48"), (Graph().ChartMinVal, Graph().ChartMaxVal));
             Assert.Contains(CrossBleAdapter.Writes, w => w.Sensor == "Sensor OLD1" && Convert.ToHexString(w.Data) == "820200000100B013");
+
+            // Switched while shown, the page follows the new chart's data only.
+            var old = Graph().Device;
+            var redraws = 0;
+            Platform.Main.Invoke(() => { Graph().ChangeMeasurementCommand.Execute(MeasurementType.Co2); Graph().TriggerRedraw = () => redraws++; });
+            old.HumidityChartFull.AddData(newer);
+            Assert.Equal(0, redraws);
+            var co2 = new PartialDataLog(new Co2Converter(), 6);
+            co2.Measurements[old.CO2ChartFull.ChartData().Keys.Max() + 60] = 1000;
+            old.CO2ChartFull.AddData(co2);
+            Assert.True(redraws > 0);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace ZalsaRio.Services
         private ServiceMode Mode = ServiceMode.Sleep;
         private readonly CountdownEvent adapterLock = new CountdownEvent(0);
         private IList<Device> scheduleDevices;
-        private Task CurrentTask;
+        private Task CurrentTask = Task.CompletedTask;
         private BLETask BLETaskInProcess;
         private int scheduleCount = 0;
         private IDisposable discoveryScanDispose;
@@ -119,11 +119,11 @@ namespace ZalsaRio.Services
                     {
                         case ServiceMode.Schedule: 
                             DoStopDashboardScheduling();
-                            await (CurrentTask ?? Task.CompletedTask);
+                            await CurrentTask;
                             break;
                         case ServiceMode.Discovery:
                             DoStopDiscoveryScan();
-                            await (CurrentTask ?? Task.CompletedTask);
+                            await CurrentTask;
                             break;
                     }
                     Mode = mode;
@@ -153,7 +153,7 @@ namespace ZalsaRio.Services
                     if (!foreground && Mode == ServiceMode.Discovery)
                     {
                         DoStopDiscoveryScan();
-                        await (CurrentTask ?? Task.CompletedTask);
+                        await CurrentTask;
                     }
                     if (IsForeground)
                     {

@@ -17,7 +17,7 @@ using Device = ZalsaRio.Models.Device;
 
 namespace ZalsaRio.Tests
 {
-    /// <summary>J4 (add a sensor from the scan) and J5 (remove it, or upgrade it from the tile menu).</summary>
+    /// <summary>Add a sensor from the scan, then remove it, or upgrade it from the tile menu.</summary>
     public class AddRemoveSensorTests
     {
         const string Fw041 = "0207000104000005", Fw010 = "0207000001000005";

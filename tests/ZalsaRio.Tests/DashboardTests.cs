@@ -11,7 +11,7 @@ using ZalsaRio.Views;
 namespace ZalsaRio.Tests
 {
     /// <summary>
-    /// J1 start with the saved sensors, J2 live readings on the tiles, J3 Bluetooth / location off,
+    /// Start with the saved sensors, live readings on the tiles, Bluetooth / location off,
     /// and the decoding rules the readings rest on.
     /// </summary>
     public class DashboardTests
@@ -30,7 +30,7 @@ namespace ZalsaRio.Tests
             ""f0cd1503-95da-4f4b-9ac8-aa55d312af0c"":[""2c03ae0194272d57013c000a00""]}}]}";
 
         [Fact]
-        public void J1_the_dashboard_lists_the_saved_sensor_by_its_display_name()
+        public void The_dashboard_lists_the_saved_sensor_by_its_display_name()
         {
             TestApp.Start(null, Settings(("1A2B", "Living room")));
 
@@ -39,7 +39,7 @@ namespace ZalsaRio.Tests
         }
 
         [Fact]
-        public void J2_the_tile_shows_the_served_readings_and_an_absent_sensor_out_of_range()
+        public void The_tile_shows_the_served_readings_and_an_absent_sensor_out_of_range()
         {
             TestApp.Start(Sensor1A2B, Settings(("1A2B", "Living room"), ("9Z9Z", "Garage")));
             var served = DeviceList.Current.Single(d => d.DisplayText == "Living room");
@@ -59,7 +59,7 @@ namespace ZalsaRio.Tests
         }
 
         [Fact]
-        public void J3_Bluetooth_off_returns_to_the_dashboard_with_its_banner_and_location_off_shows_its_own()
+        public void Bluetooth_off_returns_to_the_dashboard_with_its_banner_and_location_off_shows_its_own()
         {
             TestApp.Start(null);
             Host.Run("tap Settings");

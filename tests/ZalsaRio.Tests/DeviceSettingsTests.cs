@@ -12,7 +12,7 @@ using ZalsaRio.Views;
 namespace ZalsaRio.Tests
 {
     /// <summary>
-    /// J6 sensor settings, J7 CO2 indication, J8 calibration, and the rules they rest on.
+    /// Sensor settings, CO2 indication, calibration, and the rules they rest on.
     /// </summary>
     public class DeviceSettingsTests
     {

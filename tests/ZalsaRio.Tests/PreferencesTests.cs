@@ -11,7 +11,7 @@ using ZalsaRio.Views;
 namespace ZalsaRio.Tests
 {
     /// <summary>
-    /// J11 full screen, J12 global settings, J14 logging by consent, and the unit conversions and
+    /// Full screen, global settings, logging by consent, and the unit conversions and
     /// preferences they rest on.
     /// </summary>
     public class PreferencesTests

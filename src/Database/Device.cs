@@ -23,9 +23,9 @@ namespace ZalsaRio.Database
 
         public Co2LevelIndication Co2Indication = Co2LevelIndication.Standard;
 
-        public int Co2Yellow = 1000;
+        public int Co2Yellow = Constants.STANDARD_CO2_YELLOW;
 
-        public int Co2Red = 1400;
+        public int Co2Red = Constants.STANDARD_CO2_RED;
 
         public int Co2CustomYellow = 800;
 

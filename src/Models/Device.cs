@@ -236,8 +236,7 @@ namespace ZalsaRio.Models
 
         private String SanitizedName(String name)
         {
-            var invalidChars = Path.GetInvalidFileNameChars();
-            foreach ( var invalid in invalidChars)
+            foreach ( var invalid in Path.GetInvalidFileNameChars())
             {
                 name = name.Replace(invalid, '_');
             }
@@ -246,7 +245,7 @@ namespace ZalsaRio.Models
 
         private const string separator = ",";
 
-        private (List<string> csv, DateTime timeStart) ChartsData()
+        private (List<string> csv, DateTime timeEnd) ChartsData()
         {
             var csv = new List<string>();
             csv.Add(I18N.Current["csvTime"] + "," + I18N.Current["co2"] + "(ppm)," + 
@@ -286,7 +285,7 @@ namespace ZalsaRio.Models
             {
                 // Row times are rebuilt from the window start plus i intervals, not read from the
                 // sample keys. With a 60 second interval, row 3 is stamped maxBeginTime + 180.
-                var line = new StringBuilder(Converters.UnixToDateTime(Convert.ToDouble(maxBeginTime + i * MeasurementInterval.Seconds())).ToString());
+                var line = new StringBuilder(Converters.UnixToDateTime(maxBeginTime + i * MeasurementInterval.Seconds()).ToString());
                 // A row where all four values are NaN is written as a calibration row with empty
                 // cells. A single NaN among real values is written as out of range.
                 if (Single.IsNaN(values[MeasurementType.Co2][i]) && 
@@ -316,9 +315,8 @@ namespace ZalsaRio.Models
                 csv.Add(line.ToString());
             }
 
-            // The returned time is the end of the exported window, one interval past the last row,
-            // even though the caller stores it in a variable named timeStart.
-            return (csv, Converters.UnixToDateTime(Convert.ToDouble(maxBeginTime + values[MeasurementType.Co2].Length * MeasurementInterval.Seconds())));
+            // The returned time is the end of the exported window, one interval past the last row.
+            return (csv, Converters.UnixToDateTime(maxBeginTime + values[MeasurementType.Co2].Length * MeasurementInterval.Seconds()));
         }
 
         /// <summary>
@@ -326,12 +324,11 @@ namespace ZalsaRio.Models
         /// </summary>
         public async Task ShareData()
         {
-            var (csv, timeStart) = ChartsData();
+            var (csv, timeEnd) = ChartsData();
             // The display text can contain characters a file name cannot, so it is sanitized
             // first. Colons are kept out of the time part for the same reason.
-            var fileName = SanitizedName(DisplayText) + "_" + timeStart.ToString("yyyy-MM-ddTHH_mm_ss") + ".csv";
-            var folder = FileSystem.CacheDirectory;
-            var filePath = Path.Combine(folder, fileName);
+            var fileName = SanitizedName(DisplayText) + "_" + timeEnd.ToString("yyyy-MM-ddTHH_mm_ss") + ".csv";
+            var filePath = Path.Combine(FileSystem.CacheDirectory, fileName);
 
             // The file goes to the cache directory and replaces any earlier export that has the
             // same name.
@@ -622,7 +619,7 @@ namespace ZalsaRio.Models
             }
         }
 
-        private DeviceCalibrationStatus calibrationStatus = 0;
+        private DeviceCalibrationStatus calibrationStatus = DeviceCalibrationStatus.CO2_CAL_DONE;
         public virtual DeviceCalibrationStatus CalibrationStatus {
             get
             {
@@ -890,7 +887,7 @@ namespace ZalsaRio.Models
             private set;
         }
 
-        private MeasurementStateEnum measurementState = 0;
+        private MeasurementStateEnum measurementState = MeasurementStateEnum.NotMeasuring;
         public MeasurementStateEnum MeasurementState {
             get
             {
@@ -1264,9 +1261,8 @@ namespace ZalsaRio.Models
         {
             get
             {
-                // An interval equal to the enum's zero value is treated as the device reporting no
-                // status.
-                return MeasurementInterval != 0;
+                // An unknown interval (Null) is treated as the device reporting no status.
+                return MeasurementInterval != RefreshInterval.Null;
             }
         }
 

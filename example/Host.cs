@@ -195,7 +195,7 @@ public static class Host
 
     class Item
     {
-        public Element E;
+        public Element Element;
         public string Text, Line, Pad;
         public ListView List;
         public int Row;
@@ -224,12 +224,12 @@ public static class Host
 
     static List<Item> Collect(Page page)
     {
-        var items = page.ToolbarItems.Select(t => new Item { E = t, Text = t.Text, Line = $"[ {t.Text} ] (toolbar)" }).ToList();
+        var items = page.ToolbarItems.Select(t => new Item { Element = t, Text = t.Text, Line = $"[ {t.Text} ] (toolbar)" }).ToList();
         Walk(items, NavigationPage.GetTitleView(page), "");
         Walk(items, (page as ContentPage)?.Content, "");
         for (int i = 0; i < items.Count; i++)
-            if (items[i].E is Switch s)
-                items[i].Line = items[i].Pad + $"switch \"{Near(items, i, x => x.E is Label && x.Text != null, false)?.Text}\": "
+            if (items[i].Element is Switch s)
+                items[i].Line = items[i].Pad + $"switch \"{Near(items, i, x => x.Element is Label && x.Text != null, false)?.Text}\": "
                     + (s.IsToggled ? "on" : "off") + (s.IsEnabled ? "" : " (disabled)");
         return items;
     }
@@ -241,7 +241,7 @@ public static class Host
         if (e is VisualElement visual)
             visual.IsPlatformEnabled = true;
         void Add(string text, string line) =>
-            items.Add(new Item { E = e, Text = text?.Trim(), Line = line == null ? null : pad + line, Pad = pad, List = list, Row = row, Cell = cell });
+            items.Add(new Item { Element = e, Text = text?.Trim(), Line = line == null ? null : pad + line, Pad = pad, List = list, Row = row, Cell = cell });
         switch (e)
         {
             case Label label:
@@ -313,10 +313,10 @@ public static class Host
     static Item Near(List<Item> items, int index, Func<Item, bool> wanted, bool after)
     {
         var found = Enumerable.Range(0, items.Count).Where(k => k != index && wanted(items[k])).ToList();
-        Element row = items[index].E.Parent;
+        Element row = items[index].Element.Parent;
         for (int up = 0; up < 2 && row != null && !(row is Page || row is ListView); up++, row = row.Parent)
         {
-            var inRow = found.Where(k => Inside(items[k].E, row)).OrderBy(k => Math.Abs(k - index) * 2 + ((k > index) == after ? 0 : 1));
+            var inRow = found.Where(k => Inside(items[k].Element, row)).OrderBy(k => Math.Abs(k - index) * 2 + ((k > index) == after ? 0 : 1));
             if (inRow.Any())
                 return items[inRow.First()];
         }
@@ -340,12 +340,12 @@ public static class Host
             return string.Equals(progress.CancelText, text, StringComparison.OrdinalIgnoreCase) && progress.Cancel()
                 ? null : $"host: the progress dialog \"{progress.Title}\" covers the page";
         var items = Collect(shownLeaf);
-        var hit = Find(items, text, i => i.Text != null && !(i.E is InputView));
+        var hit = Find(items, text, i => i.Text != null && !(i.Element is InputView));
         if (hit == null)
             return $"host: nothing on the page shows \"{text}\"";
-        if (hit.E is ToolbarItem tool)
+        if (hit.Element is ToolbarItem tool)
             ((IMenuItemController)tool).Activate();
-        else if (hit.E is Button button)
+        else if (hit.Element is Button button)
         {
             if (!button.IsEnabled)
                 return $"host: \"{text}\" is disabled";
@@ -353,7 +353,7 @@ public static class Host
         }
         else
         {
-            for (Element e = hit.E; e != null && !(e is Page); e = e.Parent)
+            for (Element e = hit.Element; e != null && !(e is Page); e = e.Parent)
             {
                 if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault(g => g.NumberOfTapsRequired == 1) is TapGestureRecognizer tap)
                 {
@@ -380,10 +380,10 @@ public static class Host
             return "host: use: enter <placeholder or label> = <text>";
         string key = rest.Substring(0, eq).Trim();
         var items = Collect(shownLeaf);
-        var hit = Find(items, key, i => i.E is Entry);
-        if (hit == null && Find(items, key, i => i.E is Label) is Item label)
-            hit = Near(items, items.IndexOf(label), i => i.E is Entry, true);
-        if (!(hit?.E is Entry entry))
+        var hit = Find(items, key, i => i.Element is Entry);
+        if (hit == null && Find(items, key, i => i.Element is Label) is Item label)
+            hit = Near(items, items.IndexOf(label), i => i.Element is Entry, true);
+        if (!(hit?.Element is Entry entry))
             return $"host: no entry for \"{key}\"";
         ((IElementController)entry).SetValueFromRenderer(Entry.TextProperty, rest.Substring(eq + 1).Trim());
         entry.SendCompleted();
@@ -393,8 +393,8 @@ public static class Host
     static string Toggle(string text)
     {
         var items = Collect(shownLeaf);
-        var hit = Find(items, text, i => i.E is Label);
-        if (hit == null || !(Near(items, items.IndexOf(hit), i => i.E is Switch, true)?.E is Switch s))
+        var hit = Find(items, text, i => i.Element is Label);
+        if (hit == null || !(Near(items, items.IndexOf(hit), i => i.Element is Switch, true)?.Element is Switch s))
             return $"host: no switch for \"{text}\"";
         if (!s.IsEnabled)
             return $"host: the switch for \"{text}\" is disabled";
@@ -406,7 +406,7 @@ public static class Host
     static string Gesture<T>(Func<T, bool> accept, Action<View, T> send) where T : class, IGestureRecognizer
     {
         foreach (var item in Collect(shownLeaf))
-            if (item.E is View view && view.GestureRecognizers.OfType<T>().FirstOrDefault(accept) is T recognizer)
+            if (item.Element is View view && view.GestureRecognizers.OfType<T>().FirstOrDefault(accept) is T recognizer)
             {
                 send(view, recognizer);
                 return null;

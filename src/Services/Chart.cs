@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using JalteTro;
 using ZalsaRio.Models;
 using Device = ZalsaRio.Models.Device;
 
@@ -20,7 +19,7 @@ namespace ZalsaRio.Services
         private readonly Dictionary<long, float> data = new Dictionary<long, float>();
         private long firstStored;
 
-        public LineRoyal LineChart { get; }
+        public LineChart LineChart { get; }
 
         public int GraphDataId { get; private set; }
 
@@ -35,7 +34,7 @@ namespace ZalsaRio.Services
         {
             this.device = device;
             this.measurementType = measurementType;
-            LineChart = new LineRoyal(device.Preferences) { Is24HourTimeFormat = !CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.Contains('h') };
+            LineChart = new LineChart(device.Preferences) { Is24HourTimeFormat = !CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.Contains('h') };
         }
 
         public bool HasData
@@ -155,7 +154,7 @@ namespace ZalsaRio.Services
             chart.YMinMaxCalculated = false;
             chart.MeasurementType = measurementType;
             chart.MeasurementInterval = device.MeasurementInterval;
-            chart.DayBounds = new Dictionary<DateTime, LineRoyal.MinMax>();
+            chart.DayBounds = new Dictionary<DateTime, LineChart.MinMax>();
             if (chart.Data.Count == 0)
                 return;
 
@@ -165,7 +164,7 @@ namespace ZalsaRio.Services
 
             for (var day = Converters.UnixToDateTime(chart.XfromOrigin).Date; day <= chart.LastMeasurementTime.Date; day = day.AddDays(1))
             {
-                chart.DayBounds[day] = new LineRoyal.MinMax { Min = double.NaN, Max = double.NaN };
+                chart.DayBounds[day] = new LineChart.MinMax { Min = double.NaN, Max = double.NaN };
             }
             foreach (var point in chart.Data.Where(p => !double.IsNaN(p.Value)))
             {

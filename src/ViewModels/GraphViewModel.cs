@@ -10,7 +10,6 @@ using Xamarin.CommunityToolkit.ObjectModel;
 using Xamarin.Forms;
 using ZalsaRio.Models;
 using ZalsaRio.Services;
-using JalteTro;
 
 namespace ZalsaRio.ViewModels
 {

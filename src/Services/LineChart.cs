@@ -5,14 +5,13 @@ using System.Collections.Generic;
 using SkiaSharp;
 using System.Linq;
 using ZalsaRio.Models;
-using ZalsaRio.Services;
 
-namespace JalteTro
+namespace ZalsaRio.Services
 {
     /// <summary>
     /// SkiaSharp line chart implementation.
     /// </summary>
-    public class LineRoyal : PointChart
+    public class LineChart : PointChart
     {
 
         #region Fields
@@ -165,7 +164,7 @@ namespace JalteTro
 
         #region Constructor
 
-        public LineRoyal(Preferences preferences)
+        public LineChart(Preferences preferences)
         {
             this.Preferences = preferences;
         }

@@ -118,7 +118,7 @@ namespace ZalsaRio.Services
             TextSize = Xamarin.Forms.Device.RuntimePlatform == "iOS" ? 50 : 45
         };
 
-        private SKPaint InnerPaint = new SKPaint
+        private SKPaint ReadoutShadowPaint = new SKPaint
         {
             Style = SKPaintStyle.Fill,
             Color = SKColor.Parse("#333333"),
@@ -126,7 +126,7 @@ namespace ZalsaRio.Services
             MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 5)
         };
 
-        private SKPaint OutterPaint = new SKPaint
+        private SKPaint ReadoutBoxPaint = new SKPaint
         {
             Style = SKPaintStyle.StrokeAndFill,
             Color = SKColor.Parse("#FFFFFF"),
@@ -218,19 +218,19 @@ namespace ZalsaRio.Services
         private void Foreground(SKCanvas canvas, List<double> horizontalTicks, List<double> verticalTicks)
         {
             // The highlighted sample is the one nearest the time under the centre line at width/2.
-            GetHighightedX(out int measurement, out double marginLeft);
+            GetHighlightedX(out int highlightedIndex, out double centerX);
 
             // Add the vertical line to the chart
             var path = new SKPath();
-            path.MoveTo((float)marginLeft, 0 + marginTop);
-            path.LineTo((float)marginLeft, height + marginTop);
+            path.MoveTo((float)centerX, 0 + marginTop);
+            path.LineTo((float)centerX, height + marginTop);
 
             HighligtedPaint.Color = SKColor.Parse("#333333");
             HighligtedPaint.StrokeWidth = 4;
             canvas.DrawPath(path, HighligtedPaint);
 
             // Find the leas amount of decimal point needed for our chart
-            var decimalFormat = horizontalTicks.DefaultIfEmpty()
+            var decimals = horizontalTicks.DefaultIfEmpty()
                 .Select(value =>
                 {
                     return DisplayValue(value).ToString();
@@ -238,15 +238,15 @@ namespace ZalsaRio.Services
                 .Max(s => s.IndexOf(".") > -1 ? s.Substring(s.IndexOf(".") + 1).Length : 0);
             if (this.MeasurementType == MeasurementType.Pressure && Preferences.Pressure == PressureUnit.atm)
             {
-                decimalFormat = Math.Min(3, decimalFormat);
+                decimals = Math.Min(3, decimals);
             }
             else
             {
-                decimalFormat = Math.Min(2, decimalFormat);
+                decimals = Math.Min(2, decimals);
             }
 
             // Set the decimal points
-            string format = "{0,6:0." + new string('0', decimalFormat) + "}";
+            string format = "{0,6:0." + new string('0', decimals) + "}";
 
             // Draw the y-axis
             for (var i = 0; i < horizontalTicks.Count; i++)
@@ -295,21 +295,21 @@ namespace ZalsaRio.Services
             }
 
             // Hightlight nearest x point
-            var width = 125;
+            var readoutOffsetX = 125;
 
-            var highlightedValue = 240;
-            var highlightedValueY = 150;
+            var readoutWidth = 240;
+            var readoutHeight = 150;
 
             // The blurred dark rectangle is drawn first so the white one on top leaves only a soft
             // shadow edge. This box is the readout for the centre value.
-            canvas.DrawRect(SKRect.Create((float)marginLeft - width, marginTop + 10, highlightedValue, highlightedValueY), InnerPaint);
-            canvas.DrawRect(SKRect.Create((float)marginLeft - width, marginTop + 10, highlightedValue, highlightedValueY), OutterPaint);
+            canvas.DrawRect(SKRect.Create((float)centerX - readoutOffsetX, marginTop + 10, readoutWidth, readoutHeight), ReadoutShadowPaint);
+            canvas.DrawRect(SKRect.Create((float)centerX - readoutOffsetX, marginTop + 10, readoutWidth, readoutHeight), ReadoutBoxPaint);
 
-            // Data[measurement] is valid here because the highlight index is clamped to the range
+            // Data[highlightedIndex] is valid here because the highlight index is clamped to the range
             // 0 to Count-1.
             if (Data.Count > 0)
             {
-                var valueAtX = Data[measurement];
+                var valueAtX = Data[highlightedIndex];
                 DateTime time = Converters.UnixToDateTime(valueAtX.Key);
 
                 if (!double.IsNaN(valueAtX.Value))
@@ -320,7 +320,7 @@ namespace ZalsaRio.Services
                     switch (MeasurementType)
                     {
                         case MeasurementType.Co2:
-                            string initials = " ppm";
+                            string unit = " ppm";
                             SKColor col;
 
                             // The readout colour follows CO2 thresholds: up to 1000 ppm, between
@@ -340,7 +340,7 @@ namespace ZalsaRio.Services
 
                             var paint = new SKPaint();
 
-                            int height = 65;
+                            int valueY = 65;
 
                             HighlightedCO2ValuePaintHeader.Typeface = "DinPro-Bold".GetTypeface();
                             HighlightedCO2ValuePaintHeader.Color = col;
@@ -350,16 +350,16 @@ namespace ZalsaRio.Services
                                 widthOffset = 45;
                             }
 
-                            canvas.DrawText(string.Format($"{{0,6:0.##}}{initials}", valueAtX.Value), (float)marginLeft - (textWidth + widthOffset), height + marginTop, HighlightedCO2ValuePaintHeader);
+                            canvas.DrawText(string.Format($"{{0,6:0.##}}{unit}", valueAtX.Value), (float)centerX - (textWidth + widthOffset), valueY + marginTop, HighlightedCO2ValuePaintHeader);
 
                             break;
                         case MeasurementType.Temperature:
                             widthOffset = 10;
-                            height = 65;
-                            initials = TemperatureUnitExtended.ToChar(Preferences.Temperature);
+                            valueY = 65;
+                            unit = TemperatureUnitExtended.ToChar(Preferences.Temperature);
                             var displayValue = DisplayValue(valueAtX.Value);
 
-                            textWidth = HighlightedValuePaint.MeasureText(string.Format($"{{0,6:0.##}}°{initials}", Math.Round(displayValue, 1)));
+                            textWidth = HighlightedValuePaint.MeasureText(string.Format($"{{0,6:0.##}}°{unit}", Math.Round(displayValue, 1)));
 
                             if (Math.Round(displayValue, 1).ToString().Length > 3)
                             {
@@ -368,7 +368,7 @@ namespace ZalsaRio.Services
 
                             HighlightedValuePaintHeader.Typeface = "DinPro-Bold".GetTypeface();
 
-                            canvas.DrawText(string.Format($"{{0,6:0.##}}°{initials}", Math.Round(displayValue, 1)), (float)marginLeft - (textWidth - widthOffset), height + marginTop, HighlightedValuePaintHeader);
+                            canvas.DrawText(string.Format($"{{0,6:0.##}}°{unit}", Math.Round(displayValue, 1)), (float)centerX - (textWidth - widthOffset), valueY + marginTop, HighlightedValuePaintHeader);
 
                             break;
                         case MeasurementType.Humidity:
@@ -377,18 +377,18 @@ namespace ZalsaRio.Services
 
                             HighlightedValuePaintHeader.Typeface = "DinPro-Bold".GetTypeface();
 
-                            initials = "%";
-                            canvas.DrawText(string.Format($"{{0,6:0.##}}{initials}", valueAtX.Value), (float)marginLeft - (textWidth + widthOffset), humidityMeasurementY + marginTop, HighlightedValuePaintHeader);
+                            unit = "%";
+                            canvas.DrawText(string.Format($"{{0,6:0.##}}{unit}", valueAtX.Value), (float)centerX - (textWidth + widthOffset), humidityMeasurementY + marginTop, HighlightedValuePaintHeader);
 
                             break;
 
                         case MeasurementType.Pressure:
                             widthOffset = 30;
-                            int height1 = 65;
+                            int pressureValueY = 65;
 
-                            initials = Preferences.Pressure.ToString();
+                            unit = Preferences.Pressure.ToString();
                             double pressure = PressureUnitExtended.FromPa(Preferences.Pressure, valueAtX.Value);
-                            var value = string.Format($"{PressureUnitExtended.FormatStr(Preferences.Pressure)} {initials}", pressure);
+                            var value = string.Format($"{PressureUnitExtended.FormatStr(Preferences.Pressure)} {unit}", pressure);
 
                             textWidth = HighlightedValuePaint.MeasureText(value);
 
@@ -403,31 +403,31 @@ namespace ZalsaRio.Services
                             {
                                 widthOffset = 55;
                             }
-                            height1 = 65;
+                            pressureValueY = 65;
 
-                            canvas.DrawText(value, (float)marginLeft - (textWidth - widthOffset), height1 + marginTop, HighlightedValuePaintHeader);
+                            canvas.DrawText(value, (float)centerX - (textWidth - widthOffset), pressureValueY + marginTop, HighlightedValuePaintHeader);
 
                             break;
                     }
                 }
 
-                var timeFormat = "";
+                var timeText = "";
 
                 if (Is24HourTimeFormat)
                 {
-                    timeFormat = time.ToString("HH:mm");
+                    timeText = time.ToString("HH:mm");
                 }
                 else
                 {
-                    timeFormat = time.ToString("hh:mm");
+                    timeText = time.ToString("hh:mm");
                 }
 
                 var hourX = 45;
                 var hourY = 110;
 
-                var hourWidth = HighlightedValuePaint.MeasureText(timeFormat);
+                var hourWidth = HighlightedValuePaint.MeasureText(timeText);
 
-                canvas.DrawText(timeFormat, (float)marginLeft - hourX, hourY + marginTop, HighlightedValuePaint);
+                canvas.DrawText(timeText, (float)centerX - hourX, hourY + marginTop, HighlightedValuePaint);
                 var dateX = 45;
                 var dateY = 145;
 
@@ -435,7 +435,7 @@ namespace ZalsaRio.Services
 
                 var dateWidth = HighlightedValuePaint.MeasureText(dateText);
 
-                canvas.DrawText(dateText, (float)marginLeft - dateX, dateY + marginTop, HighlightedValuePaint);
+                canvas.DrawText(dateText, (float)centerX - dateX, dateY + marginTop, HighlightedValuePaint);
 
 
             }
@@ -530,9 +530,9 @@ namespace ZalsaRio.Services
         /// </summary>
         public KeyValuePair<double, double> Pan(double diffx, double diffy)
         {
-            double zoomSpeed = 0.005;
-            double dispDiffx = zoomSpeed * 1;
-            double dispDiffy = zoomSpeed * 1;
+            double panSpeed = 0.005;
+            double dispDiffx = panSpeed * 1;
+            double dispDiffy = panSpeed * 1;
 
             double xdiff = diffx * (Xto - Xfrom);
 
@@ -611,7 +611,7 @@ namespace ZalsaRio.Services
         /// </summary>
         private void Normalize()
         {
-            double minSpanMinutes = TimeSpan.FromMinutes(5).TotalSeconds;
+            double minSpanSeconds = TimeSpan.FromMinutes(5).TotalSeconds;
             if (Xfrom > Xto)
             {
                 double temp = Xfrom;
@@ -620,29 +620,29 @@ namespace ZalsaRio.Services
             }
             // Widens symmetrically around the centre so the view never spans less than 5 minutes.
             // This also keeps x() from dividing by a zero span.
-            if (Xto - Xfrom < minSpanMinutes)
+            if (Xto - Xfrom < minSpanSeconds)
             {
-                double diff = minSpanMinutes - (Xto - Xfrom);
+                double diff = minSpanSeconds - (Xto - Xfrom);
                 Xfrom -= diff / 2;
                 Xto += diff / 2;
             }
 
-            double maxSpanWeeks;
+            double maxSpanSeconds;
             switch (MeasurementInterval)
             {
                 case RefreshInterval.One:
-                    maxSpanWeeks = TimeSpan.FromDays(7).TotalSeconds;
+                    maxSpanSeconds = TimeSpan.FromDays(7).TotalSeconds;
                     break;
                 default:
-                    maxSpanWeeks = TimeSpan.FromDays(14).TotalSeconds;
+                    maxSpanSeconds = TimeSpan.FromDays(14).TotalSeconds;
                     break;
             }
 
             // Caps the visible span at 7 days for RefreshInterval.One and at 14 days otherwise,
             // shrinking evenly from both sides.
-            if (Xto - Xfrom > maxSpanWeeks)
+            if (Xto - Xfrom > maxSpanSeconds)
             {
-                double diff = Xto - Xfrom - maxSpanWeeks;
+                double diff = Xto - Xfrom - maxSpanSeconds;
                 Xfrom += diff / 2;
                 Xto -= diff / 2;
             }
@@ -791,34 +791,34 @@ namespace ZalsaRio.Services
             return Left;
         }
 
-        private void GetHighightedX(out int measurement, out double marginLeft)
+        private void GetHighlightedX(out int highlightedIndex, out double centerX)
         {
             var parts = 2;
-            marginLeft = ((double)this.width / parts);
+            centerX = ((double)this.width / parts);
 
             // Pivot about rhe middle of the currently displayed graph
             var desiredX = (this.Xto - this.Xfrom) / parts + this.Xfrom;
 
             // Find the nearest measurement. Ideally we'd find the nearest neighbour but it's not a big enough issue
-            var nest = this.BinaryLeft(desiredX);
+            var nearest = this.BinaryLeft(desiredX);
 
             // Just make sure that we don't out an outindex of bounds
-            nest = Math.Min(this.Data.Count, nest);
+            nearest = Math.Min(this.Data.Count, nearest);
 
             // Empty Data yields 0 here. Callers check Data.Count before indexing.
-            if (nest < 1)
+            if (nearest < 1)
             {
-                measurement = 0;
+                highlightedIndex = 0;
             }
-            else if (nest == this.Data.Count)
+            else if (nearest == this.Data.Count)
             {
-                measurement = this.Data.Count - 1;
+                highlightedIndex = this.Data.Count - 1;
             }
             else
             {
                 // Chooses whichever neighbour lies closer to the centre time. A tie goes to the
                 // earlier sample.
-                measurement = Math.Abs(desiredX - this.Data[nest].Key) < Math.Abs(desiredX - this.Data[nest - 1].Key) ? nest : nest - 1;
+                highlightedIndex = Math.Abs(desiredX - this.Data[nearest].Key) < Math.Abs(desiredX - this.Data[nearest - 1].Key) ? nearest : nearest - 1;
             }
         }
 
@@ -858,56 +858,56 @@ namespace ZalsaRio.Services
         /// </summary>
         private List<double> VerticalTicks()
         {
-            double yInterval;
+            double tickInterval;
 
-            double width = this.Xto - this.Xfrom;
+            double span = this.Xto - this.Xfrom;
 
             // The tick spacing shrinks as the visible span narrows, giving roughly 3 to 6 vertical
             // lines at each zoom level.
-            if (width > TimeSpan.FromDays(7.5).TotalSeconds)
+            if (span > TimeSpan.FromDays(7.5).TotalSeconds)
             {
-                yInterval = TimeSpan.FromDays(3).TotalSeconds;
+                tickInterval = TimeSpan.FromDays(3).TotalSeconds;
             }
-            else if (width > TimeSpan.FromDays(4).TotalSeconds)
+            else if (span > TimeSpan.FromDays(4).TotalSeconds)
             {
-                yInterval = TimeSpan.FromDays(2).TotalSeconds;
+                tickInterval = TimeSpan.FromDays(2).TotalSeconds;
             }
-            else if (width > TimeSpan.FromDays(2).TotalSeconds)
+            else if (span > TimeSpan.FromDays(2).TotalSeconds)
             {
-                yInterval = TimeSpan.FromDays(1).TotalSeconds;
+                tickInterval = TimeSpan.FromDays(1).TotalSeconds;
             }
-            else if (width > TimeSpan.FromHours(12).TotalSeconds)
+            else if (span > TimeSpan.FromHours(12).TotalSeconds)
             {
-                yInterval = TimeSpan.FromHours(8).TotalSeconds;
+                tickInterval = TimeSpan.FromHours(8).TotalSeconds;
             }
-            else if (width > TimeSpan.FromHours(6).TotalSeconds)
+            else if (span > TimeSpan.FromHours(6).TotalSeconds)
             {
-                yInterval = TimeSpan.FromHours(2).TotalSeconds;
+                tickInterval = TimeSpan.FromHours(2).TotalSeconds;
             }
-            else if (width > TimeSpan.FromHours(3).TotalSeconds)
+            else if (span > TimeSpan.FromHours(3).TotalSeconds)
             {
-                yInterval = TimeSpan.FromHours(1).TotalSeconds;
+                tickInterval = TimeSpan.FromHours(1).TotalSeconds;
             }
-            else if (width > TimeSpan.FromHours(1).TotalSeconds)
+            else if (span > TimeSpan.FromHours(1).TotalSeconds)
             {
-                yInterval = TimeSpan.FromMinutes(30).TotalSeconds;
+                tickInterval = TimeSpan.FromMinutes(30).TotalSeconds;
             }
-            else if (width > TimeSpan.FromMinutes(30).TotalSeconds)
+            else if (span > TimeSpan.FromMinutes(30).TotalSeconds)
             {
-                yInterval = TimeSpan.FromMinutes(10).TotalSeconds;
+                tickInterval = TimeSpan.FromMinutes(10).TotalSeconds;
             }
             else
             {
-                yInterval = TimeSpan.FromMinutes(5).TotalSeconds;
+                tickInterval = TimeSpan.FromMinutes(5).TotalSeconds;
             }
 
             var ticks = new List<double>();
 
             // Aligns ticks to multiples of the interval measured in epoch seconds. The first tick
             // may sit at or just left of Xfrom.
-            var bias = this.Xfrom % yInterval;
+            var bias = this.Xfrom % tickInterval;
 
-            for (double i = Xfrom - bias; i < Xto; i += yInterval)
+            for (double i = Xfrom - bias; i < Xto; i += tickInterval)
             {
                 ticks.Add(i);
             }
@@ -956,26 +956,26 @@ namespace ZalsaRio.Services
             var niceFractions = new double[] { Math.Log10(5), Math.Log10(2), Math.Log10(1) };
 
             // How precise do we need to be?
-            double digitTry = Math.Abs(range);
-            double digits = Math.Log10(digitTry);
-            int digitready = (int)digits;
+            double absRange = Math.Abs(range);
+            double digits = Math.Log10(absRange);
+            int exponent = (int)digits;
             double fractionPart = digits % 1;
 
             // calculate our exponent factor
-            double digitFound = digitready;
+            double stepExponent = exponent;
 
             // Chooses the y tick step by walking the exponent down through the fractions 5, 2, 1
             // (as log10 values) until the range divided by the step gives at least stepDesired
             // ticks. Example: range 47 gives digits about 1.672, and the loop settles on a step of
             // 10^1 = 10, which yields 4 ticks.
-            while (digitTry / Math.Pow(10, digitready + fractionPart) < stepDesired)
+            while (absRange / Math.Pow(10, exponent + fractionPart) < stepDesired)
             {
                 // When the fraction reaches 0 (a plain power of ten), the next candidate is the
                 // next decade down at the 5 fraction, so the sequence runs 10, 5, 2, 1, 0.5 and so
                 // on.
                 if (fractionPart <= 0)
                 {
-                    digitready -= 1;
+                    exponent -= 1;
                     fractionPart = niceFractions[0];
                 }
                 else
@@ -992,32 +992,32 @@ namespace ZalsaRio.Services
                         }
                     }
                 }
-                digitFound = digitready + fractionPart;
+                stepExponent = exponent + fractionPart;
             }
 
             int decimals = 0;
             // A negative exponent means the step is below 1, so rounding keeps that many decimals.
-            // For example, digitFound = log10(5) - 2 gives a step of 0.05 rounded to 2 decimals.
-            if (digitFound < 0)
+            // For example, stepExponent = log10(5) - 2 gives a step of 0.05 rounded to 2 decimals.
+            if (stepExponent < 0)
             {
-                decimals = (int)(-Math.Floor(digitFound));
+                decimals = (int)(-Math.Floor(stepExponent));
             }
 
-            double yInterval = Math.Round(Math.Pow(10, digitFound), decimals);
+            double yInterval = Math.Round(Math.Pow(10, stepExponent), decimals);
             // Snaps the first tick to a multiple of the step at or above minValue. The modulo can
             // be negative for negative minValue, and the following loop handles that case.
             double bias = (minValue) % yInterval;
-            double marginDown = minValue - bias;
-            while (marginDown < minValue)
-                marginDown += yInterval;
+            double tick = minValue - bias;
+            while (tick < minValue)
+                tick += yInterval;
 
             var ticks = new List<double>();
-            while (marginDown <= maxValue)
+            while (tick <= maxValue)
             {
                 // Ticks are worked out in display units but stored in base units, so y() and
                 // Background can place them against ymin and ymax.
-                ticks.Add(BaseValue(marginDown));
-                marginDown += yInterval;
+                ticks.Add(BaseValue(tick));
+                tick += yInterval;
             }
 
             return ticks;

@@ -42,7 +42,7 @@ namespace ZalsaRio.Services
         public MeasurementType MeasurementType;
         public RefreshInterval MeasurementInterval;
 
-        public int StrokeWidth = 6;
+        public int StrokeWidth = DefaultStrokeWidth;
 
         private ZalsaRio.Models.Preferences Preferences { get; set; }
 
@@ -192,8 +192,7 @@ namespace ZalsaRio.Services
 
                 // In portrait a 50 px top offset is kept and the plot height is reduced by 65 px,
                 // leaving room for the date rows beneath.
-                var deviceOrientation = height > width ? "portrait" : "landscape";
-                if (deviceOrientation == "portrait")
+                if (height > width)
                 {
                     marginTop = 50;
                     this.height = height - 65;
@@ -325,11 +324,11 @@ namespace ZalsaRio.Services
 
                             // The readout colour follows CO2 thresholds: up to 1000 ppm, between
                             // 1000 and 1400 ppm, and 1400 ppm and above.
-                            if (valueAtX.Value <= 1000)
+                            if (valueAtX.Value <= Constants.STANDARD_CO2_YELLOW)
                             {
                                 col = SKColor.Parse("#089851");
                             }
-                            else if (valueAtX.Value > 1000 && valueAtX.Value < 1400)
+                            else if (valueAtX.Value > Constants.STANDARD_CO2_YELLOW && valueAtX.Value < Constants.STANDARD_CO2_RED)
                             {
                                 col = SKColor.Parse("#F29400");
                             }
@@ -487,7 +486,7 @@ namespace ZalsaRio.Services
                 {
                     // NaN values break the line into separate segments rather than being joined
                     // across.
-                    if (float.IsNaN((float)Data[I].Value))
+                    if (double.IsNaN(Data[I].Value))
                     {
                         Moved = false;
                     }
@@ -531,13 +530,11 @@ namespace ZalsaRio.Services
         public KeyValuePair<double, double> Pan(double diffx, double diffy)
         {
             double panSpeed = 0.005;
-            double dispDiffx = panSpeed * 1;
-            double dispDiffy = panSpeed * 1;
 
             double xdiff = diffx * (Xto - Xfrom);
 
-            Xfrom -= xdiff * dispDiffx;
-            Xto -= xdiff * dispDiffy;
+            Xfrom -= xdiff * panSpeed;
+            Xto -= xdiff * panSpeed;
             Normalize();
             return new KeyValuePair<double, double>(Xfrom, Xto);
         }
@@ -550,12 +547,10 @@ namespace ZalsaRio.Services
         {
             double zoom = 1 - scale;
             double zoomspeed = zoom * 0.8;
-            double displeft = zoomspeed * 1;
-            double dispright = zoomspeed * 1;
             double range = Xto - Xfrom;
 
-            Xfrom -= range * displeft;
-            Xto += range * dispright;
+            Xfrom -= range * zoomspeed;
+            Xto += range * zoomspeed;
 
             Normalize();
             return new KeyValuePair<double, double>(Xfrom, Xto);
@@ -715,7 +710,7 @@ namespace ZalsaRio.Services
 
             for (int i = 0; i < Data.Count; i++)
             {
-                if (!(float.IsNaN((float)Data[i].Value)))
+                if (!(double.IsNaN(Data[i].Value)))
                 {
                     min = Math.Min(min, Data[i].Value);
                     max = Math.Max(max, Data[i].Value);

@@ -451,8 +451,7 @@ namespace ZalsaRio.ViewModels
         /// </summary>
         public void Pan(double diffx, double diffy)
         {
-            var chart = Graphic.LineChart;
-            var newZoom = chart.Pan(diffx, diffy);
+            var newZoom = Graphic.LineChart.Pan(diffx, diffy);
 
             TriggerRedraw?.Invoke();
 
@@ -461,8 +460,7 @@ namespace ZalsaRio.ViewModels
 
         public void Pinch(double scale)
         {
-            var chart = Graphic.LineChart;
-            var newZoom = chart.Pinch(scale);
+            var newZoom = Graphic.LineChart.Pinch(scale);
 
             TriggerRedraw?.Invoke();
 
@@ -471,8 +469,7 @@ namespace ZalsaRio.ViewModels
 
         public void DoubleTap() 
         {
-            var chart = Graphic.LineChart;
-            var newZoom =  chart.DoubleTap();
+            var newZoom =  Graphic.LineChart.DoubleTap();
 
             TriggerRedraw?.Invoke();
 

@@ -12,7 +12,7 @@ namespace ZalsaRio.Views
 {
     public partial class DeviceCalibrationPage : global::Xamarin.Forms.ContentPage
     {
-        private sealed partial class bg
+        private sealed partial class CalibrationCellTemplate
         {
             /// <summary>
             /// Builds one ViewCell holding the whole calibration section and returns it. Every

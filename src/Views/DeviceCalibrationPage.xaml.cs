@@ -29,7 +29,7 @@ namespace ZalsaRio.Views
 
         }
 
-        private sealed partial class bg
+        private sealed partial class CalibrationCellTemplate
         {
             internal object[] parentValues;
             internal DeviceCalibrationPage root;
@@ -40,7 +40,7 @@ namespace ZalsaRio.Views
         /// </summary>
         private void AddItemTemplate()
         {
-            Resources.Add("itemTemplateltCh4", new DataTemplate(() => new bg { root = this, parentValues = new object[] { this } }.LoadDataTemplate()));
+            Resources.Add("itemTemplateltCh4", new DataTemplate(() => new CalibrationCellTemplate { root = this, parentValues = new object[] { this } }.LoadDataTemplate()));
         }
 
         private void StartCalibration(object sender, EventArgs e)

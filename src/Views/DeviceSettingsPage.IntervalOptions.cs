@@ -6,7 +6,7 @@ using Xamarin.Forms.Xaml;
 namespace ZalsaRio.Views {
     public partial class DeviceSettingsPage : ContentPage {
 
-        private sealed partial class bk {
+        private sealed partial class IntervalOptionsTemplate {
 
             internal object LoadDataTemplate() {
                 var intervalList = new StackLayout();

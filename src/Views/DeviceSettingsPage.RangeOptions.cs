@@ -7,7 +7,7 @@ namespace ZalsaRio.Views;
 
 public partial class DeviceSettingsPage : ContentPage
 {
-	private sealed partial class bm
+	private sealed partial class RangeOptionsTemplate
 	{
 		/// <summary>
 		/// Builds the range picker as two identical rows, normal then extended; each row differs

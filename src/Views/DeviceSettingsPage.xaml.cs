@@ -20,9 +20,9 @@ namespace ZalsaRio.Views
             InitializeComponent();
             BindingContext = viewModel = new ViewModels.DeviceSettingsViewModel(Navigation, device, deviceList, bleService);
             var parents = new object[] { this };
-            intervalOptions.Content = (View)new DataTemplate(() => new bk().LoadDataTemplate()).CreateContent();
-            buzzerOptions.Content = (View)new DataTemplate(() => new bl { parentValues = parents }.LoadDataTemplate()).CreateContent();
-            rangeOptions.Content = (View)new DataTemplate(() => new bm { parentValues = parents }.LoadDataTemplate()).CreateContent();
+            intervalOptions.Content = (View)new DataTemplate(() => new IntervalOptionsTemplate().LoadDataTemplate()).CreateContent();
+            buzzerOptions.Content = (View)new DataTemplate(() => new BuzzerOptionsTemplate { parentValues = parents }.LoadDataTemplate()).CreateContent();
+            rangeOptions.Content = (View)new DataTemplate(() => new RangeOptionsTemplate { parentValues = parents }.LoadDataTemplate()).CreateContent();
         }
 
         protected override void OnAppearing()
@@ -45,17 +45,17 @@ namespace ZalsaRio.Views
             }
         }
 
-        private sealed partial class bl
+        private sealed partial class BuzzerOptionsTemplate
         {
             internal object[] parentValues;
         }
 
-        private sealed partial class bm
+        private sealed partial class RangeOptionsTemplate
         {
             internal object[] parentValues;
         }
 
-        private sealed partial class bl
+        private sealed partial class BuzzerOptionsTemplate
         {
             internal object LoadDataTemplate()
             {

@@ -11,7 +11,7 @@ namespace ZalsaRio.Views {
     /// </summary>
     public partial class GlobalSettingsView : ContentPage {
         
-        private sealed partial class bv {
+        private sealed partial class ColorSchemeOptionsTemplate {
 
             /// <summary>
             /// Builds one row per colour scheme, stacked in the order Off, Dark, Light; that order

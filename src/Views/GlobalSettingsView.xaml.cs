@@ -14,7 +14,7 @@ namespace ZalsaRio.Views
             var parents = new object[] { this };
             temperatureOptions.Content = (View)new DataTemplate(LoadDataTemplate).CreateContent();
             pressureOptions.Content = (View)new DataTemplate(() => new PressureUnitOptionsTemplate { parentValues = parents }.LoadDataTemplate()).CreateContent();
-            colorSchemeOptions.Content = (View)new DataTemplate(() => new bv().LoadDataTemplate()).CreateContent();
+            colorSchemeOptions.Content = (View)new DataTemplate(() => new ColorSchemeOptionsTemplate().LoadDataTemplate()).CreateContent();
         }
 
         private sealed partial class PressureUnitOptionsTemplate

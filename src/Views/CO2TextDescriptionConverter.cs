@@ -164,10 +164,10 @@ namespace ZalsaRio.Views
 	{
 		public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			bool DataobjHighco2YellowLight = (bool)value;
+			bool isHuman = (bool)value;
 
 			// false maps to "Plant", true to "Human".
-			if (DataobjHighco2YellowLight == false)
+			if (isHuman == false)
 				return "Plant";
 			else
 				return "Human";

@@ -55,7 +55,7 @@ namespace ZalsaRio.Views
         /// </summary>
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool? version = (bool?)value;
+            bool? firmwareSupported = (bool?)value;
             Xamarin.Forms.Image imagePassed = parameter as Xamarin.Forms.Image;
             Device device;
 
@@ -69,7 +69,7 @@ namespace ZalsaRio.Views
                 }
             }
             
-            return version==false; // If false - message and firmware icon will appear.
+            return firmwareSupported==false; // If false - message and firmware icon will appear.
         }
     }
 
@@ -439,7 +439,7 @@ namespace ZalsaRio.Views
                     var isCalibrating = device.CalibrationStatus == DeviceCalibrationStatus.CO2_CAL_IN_PROGRESS;
                     var isFailedCalibration = device.CalibrationStatus == DeviceCalibrationStatus.CO2_CAL_IN_ERROR_STATE;
                     var isInDFuMode = device.IsInDFUMode;
-                    var oldFirmwver = device.FirmwareSupported;
+                    var firmwareSupported = device.FirmwareSupported;
 
 
                     if (status == DeviceConnectionStatus.OutOfRange)
@@ -459,7 +459,7 @@ namespace ZalsaRio.Views
                     if (isInDFuMode)
                         visible = false; // In DFU mode all connection icon must be hiden.
 
-                    if (oldFirmwver != null && device.IsInDFUMode)
+                    if (firmwareSupported != null && device.IsInDFUMode)
                         visible = false;
                 }
             }
@@ -643,8 +643,8 @@ namespace ZalsaRio.Views
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // NaN marks a missing humidity reading and shows as empty text.
-            float rangeProblemIndication = (float)value;
-            if (Single.IsNaN(rangeProblemIndication))
+            float humidity = (float)value;
+            if (Single.IsNaN(humidity))
                 return "";
 
             return ((float)value).ToString();
@@ -759,8 +759,8 @@ namespace ZalsaRio.Views
                 RefreshInterval interval = (RefreshInterval)value;
                 // RefreshInterval.One fills "[1]" with "3½" and every other interval with "7".
                 // "[0]" gets the interval's own text.
-                string barcodesCount = interval == RefreshInterval.One ? "3½" : "7";
-                return I18N.Current["measurementIntervalMessage"].Replace("[0]", interval.ToText()).Replace("[1]", barcodesCount);
+                string historyDays = interval == RefreshInterval.One ? "3½" : "7";
+                return I18N.Current["measurementIntervalMessage"].Replace("[0]", interval.ToText()).Replace("[1]", historyDays);
             }
 
             return "";
@@ -897,38 +897,38 @@ namespace ZalsaRio.Views
                 Label l = parameter as Label;
                 if (l != null)
                 {
-                    string inOffice = l.Text.ToString();
+                    string scaleName = l.Text.ToString();
                     bool isNumeric =int.TryParse(value.ToString(), out int n);
                     if (isNumeric)
                     {
-                        int PostiveInt = int.Parse(value.ToString());
+                        int co2 = int.Parse(value.ToString());
 
-                        if (inOffice.Equals("Human"))
+                        if (scaleName.Equals("Human"))
                         {
-                            if (PostiveInt <= 1000)
+                            if (co2 <= 1000)
                             {
                                 return "#089851";
                             }
-                            else if (PostiveInt > 1000 && PostiveInt <= 1400)
+                            else if (co2 > 1000 && co2 <= 1400)
                             {
                                 return "#F29400";
                             }
-                            else if (PostiveInt > 1400)
+                            else if (co2 > 1400)
                             {
                                 return "#CF1E2E";
                             }
                         }
                         else
                         {
-                            if (PostiveInt > 500)
+                            if (co2 > 500)
                             {
                                 return "#089851";
                             }
-                            else if (PostiveInt <= 500 && PostiveInt > 300)
+                            else if (co2 <= 500 && co2 > 300)
                             {
                                 return "#F29400";
                             }
-                            else if (PostiveInt <= 300)
+                            else if (co2 <= 300)
                             {
                                 return "#CF1E2E";
                             }

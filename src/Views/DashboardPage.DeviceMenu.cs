@@ -60,9 +60,9 @@ namespace ZalsaRio.Views
             // Busy is cleared before the sheet is shown, so a second tap during the prompts is not
             // blocked.
             IsBusy = false;
-            var choise = await DisplayActionSheet(msg, null, null, items.ToArray());
+            var choice = await DisplayActionSheet(msg, null, null, items.ToArray());
             // A null choice from a dismissed sheet matches neither branch and does nothing.
-            if (choise == firstOption)
+            if (choice == firstOption)
             {
                 var perform = await DisplayAlert(firstOption, viewModel.Translate["upgradeMessage"], viewModel.Translate["upgradeAccept"], viewModel.Translate["cancel"]);
                 if (perform)
@@ -70,7 +70,7 @@ namespace ZalsaRio.Views
                     await FirmwareUpgradePage.PerformUpgrade(device, BleService);
                 }
             }
-            else if (choise == viewModel.Translate["removeFromMyDevicesPrompt"])
+            else if (choice == viewModel.Translate["removeFromMyDevicesPrompt"])
             {
                 var askAccept = await DisplayAlert(device.DisplayText, viewModel.Translate["removeFromMyDevicesPrompt"], viewModel.Translate["accept"], viewModel.Translate["cancel"]);
                 if (askAccept)

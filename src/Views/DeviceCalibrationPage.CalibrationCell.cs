@@ -49,7 +49,7 @@ namespace ZalsaRio.Views
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     BackgroundColor = headerBackground
                 };
-                var txtStatus = new Label
+                var lastCalibrationHeaderLabel = new Label
                 {
                     TextColor = darkText,
                     HorizontalOptions = LayoutOptions.Start,
@@ -57,17 +57,17 @@ namespace ZalsaRio.Views
                     FontFamily = regularFont,
                     VerticalOptions = LayoutOptions.End
                 };
-                ((INameScope)nameScope).RegisterName("txtStatus", txtStatus);
+                ((INameScope)nameScope).RegisterName("txtStatus", lastCalibrationHeaderLabel);
                 // StyleId is set from the name only when nothing has set it already, so an
                 // existing StyleId is kept.
-                if (txtStatus.StyleId == null)
+                if (lastCalibrationHeaderLabel.StyleId == null)
                 {
-                    txtStatus.StyleId = "txtStatus";
+                    lastCalibrationHeaderLabel.StyleId = "txtStatus";
                 }
                 // The indexer path looks up the text by key through Translate. The same pattern
                 // gives every other fixed text on this cell its own key.
-                txtStatus.SetBinding(Label.TextProperty, new Binding("BindingContext.Translate[lastCalibration]", source: pageReference));
-                lastCalibrationHeader.Children.Add(txtStatus);
+                lastCalibrationHeaderLabel.SetBinding(Label.TextProperty, new Binding("BindingContext.Translate[lastCalibration]", source: pageReference));
+                lastCalibrationHeader.Children.Add(lastCalibrationHeaderLabel);
                 container.Children.Add(lastCalibrationHeader);
 
                 // Last calibration value
@@ -180,8 +180,8 @@ namespace ZalsaRio.Views
                     CornerRadius = 0
                 };
                 recalibrateButton.SetBinding(Button.TextProperty, new Binding("BindingContext.Translate[reCalibrate]", source: pageReference));
-                // Recalibrate calls the same StartCalibration handler as the start button below.
-                recalibrateButton.Clicked += new EventHandler(root.StartCalibration);
+                // Recalibrate calls the same ShowStartCalibrationPopup handler as the start button below.
+                recalibrateButton.Clicked += new EventHandler(root.ShowStartCalibrationPopup);
                 recalibratePanel.Children.Add(recalibrateButton);
                 aboutBody.Children.Add(recalibratePanel);
 
@@ -237,7 +237,7 @@ namespace ZalsaRio.Views
                     CornerRadius = 0
                 };
                 startButton.SetBinding(Button.TextProperty, new Binding("BindingContext.Translate[startCalibration]", source: pageReference));
-                startButton.Clicked += new EventHandler(root.StartCalibration);
+                startButton.Clicked += new EventHandler(root.ShowStartCalibrationPopup);
                 // The converter is obtained through its IMarkupExtension.ProvideValue with no
                 // service provider, the same way XAML would supply it. This means the converter
                 // must not depend on that argument.

@@ -43,7 +43,7 @@ namespace ZalsaRio.Views
             Resources.Add("itemTemplateltCh4", new DataTemplate(() => new CalibrationCellTemplate { root = this, parentValues = new object[] { this } }.LoadDataTemplate()));
         }
 
-        private void StartCalibration(object sender, EventArgs e)
+        private void ShowStartCalibrationPopup(object sender, EventArgs e)
         {
             // The confirmation popup opens only when the view model allows a start; otherwise the
             // tap does nothing.
@@ -91,7 +91,7 @@ namespace ZalsaRio.Views
             popupStartCalibration.IsVisible = false;
         }
 
-        private void Cancle_Clicked(object sender, EventArgs e)
+        private void Cancel_Clicked(object sender, EventArgs e)
         {
             popupStartCalibration.IsVisible = false;
         }

@@ -66,7 +66,7 @@ namespace ZalsaRio.Views
             else if (device.FirmwareSupported == false)
             {
                 deviceToUpgrade = device;
-                txtTilteName.FormattedText.Spans[0].Text = device.DisplayText;
+                txtTitleName.FormattedText.Spans[0].Text = device.DisplayText;
                 popupUpdateView.IsVisible = true;
             }
             else

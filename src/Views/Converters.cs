@@ -221,8 +221,7 @@ namespace ZalsaRio.Views
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool isCalibrating = (DeviceCalibrationStatus)value == DeviceCalibrationStatus.CO2_CAL_IN_ERROR_STATE;
-            return isCalibrating;
+            return (DeviceCalibrationStatus)value == DeviceCalibrationStatus.CO2_CAL_IN_ERROR_STATE;
         }
     }
 
@@ -230,8 +229,7 @@ namespace ZalsaRio.Views
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool isCalibrating = (DeviceCalibrationStatus)value == DeviceCalibrationStatus.CO2_CAL_IN_PROGRESS;            
-            return isCalibrating;
+            return (DeviceCalibrationStatus)value == DeviceCalibrationStatus.CO2_CAL_IN_PROGRESS;
         }
     }
 
@@ -404,8 +402,7 @@ namespace ZalsaRio.Views
     {
         public override object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            bool visible = StateVisibleAndName(value, parameter).Item1;
-            return visible;
+            return StateVisibleAndName(value, parameter).Item1;
         }
     }
 
@@ -413,9 +410,7 @@ namespace ZalsaRio.Views
     {
         public override object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            string resName = StateVisibleAndName(value, parameter).Item2;
-
-            return resName;
+            return StateVisibleAndName(value, parameter).Item2;
         }
     }
 
@@ -647,7 +642,7 @@ namespace ZalsaRio.Views
             if (Single.IsNaN(humidity))
                 return "";
 
-            return ((float)value).ToString();
+            return humidity.ToString();
         }
     }
 
@@ -905,15 +900,15 @@ namespace ZalsaRio.Views
 
                         if (scaleName.Equals("Human"))
                         {
-                            if (co2 <= 1000)
+                            if (co2 <= Constants.STANDARD_CO2_YELLOW)
                             {
                                 return "#089851";
                             }
-                            else if (co2 > 1000 && co2 <= 1400)
+                            else if (co2 > Constants.STANDARD_CO2_YELLOW && co2 <= Constants.STANDARD_CO2_RED)
                             {
                                 return "#F29400";
                             }
-                            else if (co2 > 1400)
+                            else if (co2 > Constants.STANDARD_CO2_RED)
                             {
                                 return "#CF1E2E";
                             }

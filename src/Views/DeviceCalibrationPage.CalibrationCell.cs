@@ -241,7 +241,7 @@ namespace ZalsaRio.Views
                 // The converter is obtained through its IMarkupExtension.ProvideValue with no
                 // service provider, the same way XAML would supply it. This means the converter
                 // must not depend on that argument.
-                var inverseBoolConverter = (IValueConverter)((IMarkupExtension)new InverseBoolConverter()).ProvideValue(null);
+                var inverseBoolConverter = (IValueConverter)new InverseBoolConverter().ProvideValue(null);
                 // Hides the start button while calibration runs, so only Cancel is available then.
                 // The recalibrate panel has no such binding, so it shows whenever CalibrationError
                 // is true, even during calibration.

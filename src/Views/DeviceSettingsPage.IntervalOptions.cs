@@ -55,7 +55,7 @@ namespace ZalsaRio.Views {
                 var intervalName = new Label();
                 // The markup extension is asked for its converter directly, with a null service
                 // provider, because no XAML parser is involved here.
-                var nameConverter = (IValueConverter)((IMarkupExtension)new MeasurementIntervalName()).ProvideValue(null);
+                var nameConverter = (IValueConverter)new MeasurementIntervalName().ProvideValue(null);
                 // Binding to "." hands the whole binding context to the converter, which gets this
                 // row's interval as its parameter.
                 intervalName.SetBinding(Label.TextProperty,

@@ -111,7 +111,7 @@ public partial class DeviceSettingsPage : ContentPage
 		{
 			// The markup extension is asked for its converter with no service provider, so
 			// ProvideValue must not need one.
-			return (IValueConverter)((IMarkupExtension)new BLERangeName()).ProvideValue(null);
+			return (IValueConverter)new BLERangeName().ProvideValue(null);
 		}
 
 		private Style FindStyle(string key)

@@ -66,7 +66,7 @@ namespace ZalsaRio.Views {
                 var name = new Label {
                     Margin = new Thickness(10, 0, 0, 0)
                 };
-                var nameConverter = (IValueConverter)((IMarkupExtension)new ColorSchemeName()).ProvideValue(null);
+                var nameConverter = (IValueConverter)new ColorSchemeName().ProvideValue(null);
                 // Binds to the scheme itself as source, so the text comes from the converter
                 // alone.
                 name.SetBinding(Label.TextProperty, new Binding(".", converter: nameConverter, source: scheme));

@@ -73,7 +73,7 @@ namespace ZalsaRio.Views
                 row.Children.Add(relativeLayout);
 
                 var label = new Label();
-                var unitTextConverter = (IValueConverter)((IMarkupExtension)new PressureUnitText()).ProvideValue(null);
+                var unitTextConverter = (IValueConverter)new PressureUnitText().ProvideValue(null);
                 // Binding "." with the unit as source turns the enum itself into the label text
                 // through the converter.
                 label.SetBinding(Label.TextProperty, new Binding(".", converter: unitTextConverter, source: unit));

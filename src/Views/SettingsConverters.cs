@@ -68,7 +68,7 @@ namespace ZalsaRio.Views
         {
             // Only maps to AllowSend or ForbidSend, so Unknown can never be written back from the
             // toggle.
-            return (Database.DebuggingInfoSendStatus)((bool) value ? Database.DebuggingInfoSendStatus.AllowSend : Database.DebuggingInfoSendStatus.ForbidSend);
+            return (bool) value ? Database.DebuggingInfoSendStatus.AllowSend : Database.DebuggingInfoSendStatus.ForbidSend;
         }
     }
 

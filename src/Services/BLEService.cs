@@ -44,7 +44,7 @@ namespace ZalsaRio.Services
         private IList<Device> scheduleDevices;
         private Task CurrentTask = Task.CompletedTask;
         private BLETask BLETaskInProcess;
-        private int scheduleCount = 0;
+        private int scheduleRunning = 0;
         private IDisposable discoveryScanDispose;
         private Action<IScanResult> OnScanResult;
         private TaskCompletionSource<Object> endDiscovery;
@@ -236,14 +236,14 @@ namespace ZalsaRio.Services
                 });
                 if (readTasks != null)
                 {
-                    foreach (var gatt in readTasks.Where(t => t != null))
+                    foreach (var readTask in readTasks.Where(t => t != null))
                     {
                         // Raise the hold count around each read so it cannot drop to zero between
                         // reads.
                         IncrementAdapter();
                         try
                         {
-                            var gattResult = await gatt;
+                            var gattResult = await readTask;
                             if (gattResult != null)
                             {
                                 gattResults.Add(gattResult);
@@ -319,7 +319,7 @@ namespace ZalsaRio.Services
                         IncrementAdapter();
                         try
                         {
-                            await NotifyAsync(cNotif);
+                            await DisableNotificationsAsync(cNotif);
                             CharacteristicGattResult gattResult = null;
 
                             // No notification within OperationTimeout ends the whole log read with
@@ -372,7 +372,7 @@ namespace ZalsaRio.Services
                         // the read counts as successful.
                         try
                         {
-                            await NotifyAsync(cNotif);
+                            await DisableNotificationsAsync(cNotif);
                         }
                         catch (TimeoutException ex) { }
                         catch (Exception ex) { }
@@ -403,39 +403,39 @@ namespace ZalsaRio.Services
             }
             return result;
 
-            async Task NotifyAsync(IGattCharacteristic characteristic)
+            async Task DisableNotificationsAsync(IGattCharacteristic characteristic)
             {
                 // Drop the previous listener before each new request so only one receiver is
                 // active at a time.
                 receiver?.Dispose();
                 if (characteristic.IsNotifying)
                 {
-                    Task<CharacteristicGattResult> readfuture = null;
+                    Task<CharacteristicGattResult> disableTask = null;
                     IncrementAdapter();
                     try
                     {
-                        readfuture = characteristic.DisableNotifications().Timeout(Bluetooth.OperationTimeout).FirstOrDefaultAsync().ToTask(token);
+                        disableTask = characteristic.DisableNotifications().Timeout(Bluetooth.OperationTimeout).FirstOrDefaultAsync().ToTask(token);
                         lock (cleanups)
                         {
-                            cleanups.Add(readfuture);
+                            cleanups.Add(disableTask);
                         }
                         await Task.Delay(CrossBleAdapter.AndroidConfiguration.PauseBetweenInvocations);
-                        await readfuture;
+                        await disableTask;
                     }
                     catch (TimeoutException ex) { }
                     catch (Exception ex) { }
                     finally
                     {
                         ReleaseAdapter();
-                        if (readfuture != null)
+                        if (disableTask != null)
                         {
                             lock (cleanups)
                             {
-                                cleanups.Remove(readfuture);
+                                cleanups.Remove(disableTask);
                             }
                         }
                     }
-                    readfuture = null;
+                    disableTask = null;
                 }
             }
         }
@@ -538,15 +538,15 @@ namespace ZalsaRio.Services
                     scheduleCancellation?.Cancel();
                     scheduleCancellation = null;
                 }
-                Interlocked.Exchange(ref scheduleCount, 0);
+                Interlocked.Exchange(ref scheduleRunning, 0);
             }            
         }
 
         private void DoDashboardScheduling()
         {
-            // Only one scheduling loop may run. DoStopDashboardScheduling resets the count to 0 so
+            // Only one scheduling loop may run. DoStopDashboardScheduling resets the flag to 0 so
             // a later call can start a new loop.
-            if (Interlocked.Exchange(ref scheduleCount, 1) != 0)
+            if (Interlocked.Exchange(ref scheduleRunning, 1) != 0)
                 return;
 
             CancellationToken serviceToken;
@@ -568,23 +568,23 @@ namespace ZalsaRio.Services
                     DateTime start = DateTime.Now;
                     // Each step returns true when it ran to the end without cancellation, and the
                     // next step runs only then.
-                    bool cancelled = true;
+                    bool completed = true;
                     try
                     {
                         // While priorityScan is set after Start, the first pass scans before
                         // running priority tasks.
                         if (!linkedToken.IsCancellationRequested && !priorityScan)
                         {
-                            cancelled = await DoPriorityTasks(linkedToken);
+                            completed = await DoPriorityTasks(linkedToken);
                         }
-                        if (IsForeground && cancelled)
+                        if (IsForeground && completed)
                         {
-                            cancelled = await DoActivityScan(linkedToken);
+                            completed = await DoActivityScan(linkedToken);
                             priorityScan = false;
                         }
-                        if (IsForeground && cancelled)
+                        if (IsForeground && completed)
                         {
-                            cancelled = await DoRoutineTasks(linkedToken);
+                            completed = await DoRoutineTasks(linkedToken);
                         }
                         if (!IsForeground)
                         {
@@ -593,7 +593,7 @@ namespace ZalsaRio.Services
                         }
                         // After a pulse, or after the routine time box ran out, the loop starts
                         // again without waiting.
-                        if (cancelled)
+                        if (completed)
                         {
                             var delaytm = CalculateDelay();
                             if (delaytm > TimeSpan.FromSeconds(1))
@@ -636,23 +636,23 @@ namespace ZalsaRio.Services
             {
                 // Devices that cannot connect are passed over. Each turn takes one task from the
                 // first device that has any, until none is left.
-                var _potd = scheduleDevices.FirstOrDefault(dev => dev.CanConnect() && dev.PriorityTasksCount() > 0);
-                if (_potd == null)
+                var priorityDevice = scheduleDevices.FirstOrDefault(dev => dev.CanConnect() && dev.PriorityTasksCount() > 0);
+                if (priorityDevice == null)
                     return true;
 
-                BLETaskInProcess = _potd.PopTask();
+                BLETaskInProcess = priorityDevice.PopTask();
                 if (BLETaskInProcess != null)
                 {
                     try
                     {
-                        await ExecuteTasks(_potd, new List<BLETask> { BLETaskInProcess }, token);
+                        await ExecuteTasks(priorityDevice, new List<BLETask> { BLETaskInProcess }, token);
                     }
                     finally
                     {
                         // A task cut short by cancellation goes back on the device's queue to run
                         // again. A task that ended without cancellation is not requeued.
                         if (token.IsCancellationRequested)
-                            _potd.PushTask(BLETaskInProcess);
+                            priorityDevice.PushTask(BLETaskInProcess);
                         BLETaskInProcess = null;
                     }
                 }
@@ -740,12 +740,12 @@ namespace ZalsaRio.Services
 
                 // Pick the device whose most urgent task has the lowest priority value. Ties go to
                 // the device with the smallest ConnectTicks.
-                Device _probd = deviceTasks.Select(t => new KeyValuePair<Device, BLETask>(t.Key, t.Value.OrderBy(x => x.Priority).FirstOrDefault()))
+                Device routineDevice = deviceTasks.Select(t => new KeyValuePair<Device, BLETask>(t.Key, t.Value.OrderBy(x => x.Priority).FirstOrDefault()))
                     .Where(kvp => kvp.Value != null)
                     .OrderBy(kvp => kvp.Value.Priority).ThenBy(kvp => kvp.Key.ConnectTicks).FirstOrDefault().Key;
-                if (_probd == null || cancellation.IsCancellationRequested)
+                if (routineDevice == null || cancellation.IsCancellationRequested)
                     break;
-                await ExecuteTasks(_probd, deviceTasks[_probd], token);
+                await ExecuteTasks(routineDevice, deviceTasks[routineDevice], token);
                 await Task.Delay(50);
             }
             // Returns false when the 53 s box ran out, so the scheduler skips its delay and starts

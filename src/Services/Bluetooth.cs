@@ -453,11 +453,11 @@ namespace ZalsaRio.Services
                 // no matter where it appears in the list.
                 if (result.Characteristic.Uuid == DRARORO_ALL_MEASUREMENTS)
                 {
-                    // Find MLT
-                    var mlt = gattResults.FirstOrDefault(r => r.Characteristic.Uuid == DRARORO_MEASUREMENT_TIME);
-                    if (mlt != null)
+                    // Find LMT
+                    var lmt = gattResults.FirstOrDefault(r => r.Characteristic.Uuid == DRARORO_MEASUREMENT_TIME);
+                    if (lmt != null)
                     {
-                        device.RefreshCurrentMeasurements(result.Data, mlt.Data);
+                        device.RefreshCurrentMeasurements(result.Data, lmt.Data);
                     }
                     else
                     {

@@ -7,6 +7,6 @@ namespace ZalsaRio.Services
     /// </summary>
     public class CustomCell
     {
-        public string Testo { get; set; }
+        public string Text { get; set; }
     }
 }

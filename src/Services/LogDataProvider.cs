@@ -277,29 +277,29 @@ namespace ZalsaRio.Services
 
             // Measurements is reset for each subscription, so a second subscriber throws away the
             // records the first one collected.
-            return Observable.Create<DataRequest>(ob =>
+            return Observable.Create<DataRequest>(observer =>
             {
                 
                 Measurements = new Dictionary<int, float>();
 
                 // subscribe to event itself
-                EventHandler<DataLogReadEventArgs> h = (object sender, DataLogReadEventArgs args) =>
+                EventHandler<DataLogReadEventArgs> handler = (object sender, DataLogReadEventArgs args) =>
                 {
                     // The empty command ends the sequence instead of being sent.
                     if (args.IsComplete)
                     {
-                        ob.OnCompleted();
+                        observer.OnCompleted();
                         return;
                     }
 
-                    ob.OnNext(new DataRequest(args.Command));
+                    observer.OnNext(new DataRequest(args.Command));
                 };
 
-                DataLogRead += h;
+                DataLogRead += handler;
 
                 return () =>
                 {
-                    DataLogRead -= h;
+                    DataLogRead -= handler;
                 };
             });
         }
@@ -378,16 +378,16 @@ namespace ZalsaRio.Services
                 return false;
             }
 
-            var errorCode = gattResult.Data[0];
+            var replyCode = gattResult.Data[0];
             // couldn't find
-            if (errorCode == 0x00)
+            if (replyCode == 0x00)
             {
                 ErrorCount++;
                 return false;
             }
 
             // wait and try again
-            if (errorCode == 0x81)
+            if (replyCode == 0x81)
             {
                 // Code 0x81 asks to wait; after 2 s the caller should retry the same request.
                 await Task.Delay(2000);
@@ -395,7 +395,7 @@ namespace ZalsaRio.Services
             }
 
             // ok. Read.
-            if (errorCode != metricIndex[MeasurementType])
+            if (replyCode != metricIndex[MeasurementType])
             {
                 ErrorCount++;
                 return false;

@@ -115,14 +115,14 @@ namespace ZalsaRio.Services.PELLATECExtensions {
             IDisposable scanner = null;
 
             var DeviceFound = false;
-            var locked = new Object();
+            var foundLock = new Object();
 
             // Have some timeout: sometimes discovery stops responding when eg battery runs out and connection cannot be recreated.
             var tcs = new TaskCompletionSource<Boolean>();
             // The lock makes the found flag and the timeout exclusive, so the timer never fails a
             // task that a found device has already completed.
             _ = Task.Delay( TimeSpan.FromSeconds( 5 ) ).ContinueWith( ( t ) => {
-                lock ( locked ) {
+                lock ( foundLock ) {
                     if ( !DeviceFound ) {
                         scanner?.Dispose();
                         tcs.TrySetException( new TimeoutException() );
@@ -139,7 +139,7 @@ namespace ZalsaRio.Services.PELLATECExtensions {
 
                         inDFUMode = scanResult.IsInDFUMode();
 
-                        lock ( locked ) {
+                        lock ( foundLock ) {
                             DeviceFound = true;
                         }
 
@@ -503,10 +503,10 @@ namespace ZalsaRio.Services.PELLATECExtensions {
                     DFUEvents.OnStatusChanged?.Invoke( Status.WAITING_DEVICE_RESTART );
                     // Waits for the application to boot before the device reference is refreshed.
                     await Task.Delay( 20000 );
-                    var scanResult = await dfu.ScanDFUDevice( deviceName, false );
-                    if ( scanResult != null ) {
+                    var restartedDevice = await dfu.ScanDFUDevice( deviceName, false );
+                    if ( restartedDevice != null ) {
                         AppLogger.LogFirmwareUpgrade( "Cleanup restarted device" );
-                        sourceDevice.DeviceObject = scanResult;
+                        sourceDevice.DeviceObject = restartedDevice;
                     }
 
                 }

@@ -171,7 +171,7 @@ namespace ZalsaRio.ViewModels
             DialogTitle = Translate["firmware"];
             RefreshCommand = new Command(async () => await Refresh());
 
-            synchronizeTask = CrossConnection_StaticStatusChanged();
+            synchronizeTask = SynchronizeAndCheckVersion();
         }
 
         /// <summary>
@@ -179,22 +179,22 @@ namespace ZalsaRio.ViewModels
         /// </summary>
         public void BindEvents()
         {
-            DFUEvents.OnStatusChanged += CrossConnection_StatusChanged;
-            DFUEvents.OnFirmwareProgressChanged += CrossConnection_IsUploadingProgress;
-            DFUEvents.OnTransferComplete += CrossConnection_TransferComplete;
-            DFUEvents.OnResponseError += CrossConnection_OnResponseError;
-            DFUEvents.OnExtendedError += CrossConnection_OnExtendedError;
-            FWProcessSteps.StepChanged += CrossConnection_ProcessingStep;
+            DFUEvents.OnStatusChanged += DFUEvents_OnStatusChanged;
+            DFUEvents.OnFirmwareProgressChanged += DFUEvents_OnFirmwareProgressChanged;
+            DFUEvents.OnTransferComplete += DFUEvents_OnTransferComplete;
+            DFUEvents.OnResponseError += DFUEvents_OnResponseError;
+            DFUEvents.OnExtendedError += DFUEvents_OnExtendedError;
+            FWProcessSteps.StepChanged += FWProcessSteps_StepChanged;
         }
 
         public void UnBindEvents()
         {
-            DFUEvents.OnStatusChanged -= CrossConnection_StatusChanged;
-            DFUEvents.OnFirmwareProgressChanged -= CrossConnection_IsUploadingProgress;
-            DFUEvents.OnTransferComplete -= CrossConnection_TransferComplete;
-            DFUEvents.OnResponseError -= CrossConnection_OnResponseError;
-            DFUEvents.OnExtendedError -= CrossConnection_OnExtendedError;
-            FWProcessSteps.StepChanged -= CrossConnection_ProcessingStep;
+            DFUEvents.OnStatusChanged -= DFUEvents_OnStatusChanged;
+            DFUEvents.OnFirmwareProgressChanged -= DFUEvents_OnFirmwareProgressChanged;
+            DFUEvents.OnTransferComplete -= DFUEvents_OnTransferComplete;
+            DFUEvents.OnResponseError -= DFUEvents_OnResponseError;
+            DFUEvents.OnExtendedError -= DFUEvents_OnExtendedError;
+            FWProcessSteps.StepChanged -= FWProcessSteps_StepChanged;
         }
 
         public async Task Refresh()
@@ -247,7 +247,7 @@ namespace ZalsaRio.ViewModels
                     errorCode = Translate["fwFailedToSyncFiles"];
             }
 
-            async Task<bool> TryUpgrade()
+            async Task<bool> UpgradeNeedsRetry()
             {
                 FWUpdateProgress = Translate["fwUpdateProgress"];
                 DFUResult dfuResult = null;
@@ -323,7 +323,7 @@ namespace ZalsaRio.ViewModels
 
                 while (true)
                 {
-                    if (!await TryUpgrade())
+                    if (!await UpgradeNeedsRetry())
                         break;
                 }
 
@@ -352,8 +352,8 @@ namespace ZalsaRio.ViewModels
                 var folderName = $"{ResourcePrefix}.FW";
                 var resourceNames = assembly.GetManifestResourceNames().Where(r => r.StartsWith(folderName)).ToArray();
 
-                var documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var localFWFolder = Path.Combine(documentsPath, "FW");
+                var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var localFWFolder = Path.Combine(appDataPath, "FW");
 
                 if (!Directory.Exists(localFWFolder))
                     Directory.CreateDirectory(localFWFolder);
@@ -440,7 +440,7 @@ namespace ZalsaRio.ViewModels
 
         private bool GetShowButton() => !ForcedUpgrade && HasNewest == false;
         private bool GetShowAbout() => ForcedUpgrade || HasNewest == false;
-        private async Task CrossConnection_StaticStatusChanged()
+        private async Task SynchronizeAndCheckVersion()
         {
             var success = await SynchronizeFirmwareFiles();
             if (success)
@@ -454,21 +454,21 @@ namespace ZalsaRio.ViewModels
             await Refresh();
         }
 
-        private void CrossConnection_IsUploadingProgress(float progress, TimeSpan elapsed)
+        private void DFUEvents_OnFirmwareProgressChanged(float progress, TimeSpan elapsed)
         {
             FwProgress = Math.Round(progress, 2, MidpointRounding.AwayFromZero);
             ProgressMessage = Translate["uploadXPercents"].Replace("[0]",
                 string.Format("{0:0.#}", (FwProgress * 100)));
         }
 
-        private void CrossConnection_ProcessingStep(int step, int totalSteps)
+        private void FWProcessSteps_StepChanged(int step, int totalSteps)
 
         {
             FWUpdateProgress = string.Format(Translate["fwUpgradeStepProgress"], step, totalSteps);
             FwProgress = 0;
         }
 
-        private void CrossConnection_StatusChanged(Status status)
+        private void DFUEvents_OnStatusChanged(Status status)
         {
             switch (status)
             {
@@ -496,17 +496,17 @@ namespace ZalsaRio.ViewModels
             }
         }
 
-        private void CrossConnection_TransferComplete(TimeSpan elapsed)
+        private void DFUEvents_OnTransferComplete(TimeSpan elapsed)
         {
             ProgressMessage = Translate["fwFileUploadSuccess"];
         }
 
-        private void CrossConnection_OnResponseError(ResponseErrors error)
+        private void DFUEvents_OnResponseError(ResponseErrors error)
         {
             ProgressMessage = $"{Translate["error"]}: {error.ToString()}";
         }
 
-        private void CrossConnection_OnExtendedError(ExtendedErrors error)
+        private void DFUEvents_OnExtendedError(ExtendedErrors error)
         {
             ProgressMessage = $"{Translate["error"]}: {error.ToString()}";
         }

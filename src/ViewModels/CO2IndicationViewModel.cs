@@ -71,10 +71,10 @@ namespace ZalsaRio.ViewModels
 		/// e.g. 1500/800 passes.
 		/// </summary>
 		public bool ValidCustomLevels =>
-			CO2CustomLevelYellow >= 300 &&
-			CO2CustomLevelYellow <= 2000 &&
-			CO2CustomLevelRed >= 300 &&
-			CO2CustomLevelRed <= 2000 &&
+			CO2CustomLevelYellow >= Constants.MIN_CO2_CUSTOM &&
+			CO2CustomLevelYellow <= Constants.MAX_CO2_CUSTOM &&
+			CO2CustomLevelRed >= Constants.MIN_CO2_CUSTOM &&
+			CO2CustomLevelRed <= Constants.MAX_CO2_CUSTOM &&
 			CO2CustomLevelYellow != CO2CustomLevelRed;
 
 		public string CustomRangeMsg { get; private set; }
@@ -105,8 +105,7 @@ namespace ZalsaRio.ViewModels
 				SetIndication(mode);
 			}, (_) => NotBusy());
 
-			// CustomRangeMsg uses the MIN/MAX constants, while ValidCustomLevels checks the
-			// literal 300 and 2000.
+			// CustomRangeMsg shows the same MIN/MAX constants that ValidCustomLevels checks.
 			CustomRangeMsg = Translate["valueMustBeBetween"]
 				.Replace("[0]", Constants.MIN_CO2_CUSTOM.ToString())
 				.Replace("[1]", Constants.MAX_CO2_CUSTOM.ToString());
@@ -183,7 +182,7 @@ namespace ZalsaRio.ViewModels
 					{
 						// Order is standard yellow, standard red, custom yellow, custom red; the
 						// standard pair is sent alongside the custom pair.
-						var customMode = new uint[] {
+						var zones = new uint[] {
 							(uint)Constants.STANDARD_CO2_YELLOW,
 							(uint)Constants.STANDARD_CO2_RED,
 							(uint)CO2CustomLevelYellow,
@@ -192,7 +191,7 @@ namespace ZalsaRio.ViewModels
 
 						// The custom write is sent even when mode and levels already match the
 						// device.
-						BLEService.SetCo2Mode(Device, CO2LevelIndication, customMode, (success) =>
+						BLEService.SetCo2Mode(Device, CO2LevelIndication, zones, (success) =>
 						{
 							AfterWrite(parameter: "CO2LevelIndication", success);
 						});

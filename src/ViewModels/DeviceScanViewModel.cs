@@ -65,7 +65,7 @@ namespace ZalsaRio.ViewModels
             get { return sensorName; }
             set
             {
-                SetProperty(ref sensorName, (string)value);
+                SetProperty(ref sensorName, value);
             }
         }
 
@@ -77,7 +77,7 @@ namespace ZalsaRio.ViewModels
             get { return isPairBusy; }
             set
             {
-                SetProperty(ref isPairBusy, (bool)value);
+                SetProperty(ref isPairBusy, value);
             }
         }
 

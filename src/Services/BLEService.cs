@@ -209,8 +209,7 @@ namespace ZalsaRio.Services
                 {
                     try
                     {
-                        var gattResult = await device.ReadCharacteristic(gatt.Service, gatt.Characteristic).Timeout(Bluetooth.OperationTimeout).FirstOrDefaultAsync().ToTask(masterToken);
-                        return gattResult;
+                        return await device.ReadCharacteristic(gatt.Service, gatt.Characteristic).Timeout(Bluetooth.OperationTimeout).FirstOrDefaultAsync().ToTask(masterToken);
                     }
                     catch (BleException ex)
                     {
@@ -342,8 +341,7 @@ namespace ZalsaRio.Services
 
                             if (!token.IsCancellationRequested)
                             {
-                                var result2 = await cCommand.Write(req.Value).Timeout(Bluetooth.OperationTimeout).FirstOrDefaultAsync().ToTask(token);
-                                gattResult = result2;
+                                gattResult = await cCommand.Write(req.Value).Timeout(Bluetooth.OperationTimeout).FirstOrDefaultAsync().ToTask(token);
                             }
 
                             if (!token.IsCancellationRequested)
@@ -970,8 +968,7 @@ namespace ZalsaRio.Services
             // CurrentTask stays pending until DoStopDiscoveryScan completes endDiscovery.
             CurrentTask = Task.Run(async () =>
             {
-                object cancelled = await endDiscovery.Task;
-                return cancelled;
+                return await endDiscovery.Task;
             });
         }
 

@@ -574,8 +574,7 @@ namespace ZalsaRio.Services
                 // calibration status is then kept and the colour stays NoColor.
                 if (measurements[8] < 0x10)
                 {
-                    DeviceCalibrationStatus status = (DeviceCalibrationStatus)((measurements[8] & 0x0c) >> 2);
-                    device.CalibrationStatus = status;
+                    device.CalibrationStatus = (DeviceCalibrationStatus)((measurements[8] & 0x0c) >> 2);
                     co2LevelStatusColor = (CO2LevelStatusColor)(measurements[8] & 0x03);
                 }
 

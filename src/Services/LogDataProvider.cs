@@ -180,7 +180,7 @@ namespace ZalsaRio.Services
                 // Record i starts at headerSize + i * Size and gets key recordNo + i. A gap request
                 // ends at the next stored record, which the reply sends again.
                 foreach (var record in Enumerable.Range(0, records).ToDictionary(i => i, i => gattResult.Data.Skip(headerSize + i * Converter.Size).Take(Converter.Size).ToArray())
-                    .ToDictionary(r => (int)(recordNo + r.Key), r => Converter.ToFloat(r.Value)))
+                    .ToDictionary(r => recordNo + r.Key, r => Converter.ToFloat(r.Value)))
                 {
                     Measurements[record.Key] = record.Value;
                 }

@@ -433,7 +433,7 @@ namespace ZalsaRio.ViewModels
             if (HasNewest == true)
                 return I18N.Current["fwVersionNewest"];
             else if (!string.IsNullOrEmpty(FWNewest))
-                return FWNewest.ToString();
+                return FWNewest;
             else
                 return "";
         }
@@ -442,8 +442,7 @@ namespace ZalsaRio.ViewModels
         private bool GetShowAbout() => ForcedUpgrade || HasNewest == false;
         private async Task SynchronizeAndCheckVersion()
         {
-            var success = await SynchronizeFirmwareFiles();
-            if (success)
+            if (await SynchronizeFirmwareFiles())
             {
                 CheckVersion();
             }
